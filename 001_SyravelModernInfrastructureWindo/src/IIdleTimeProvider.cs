@@ -1,0 +1,6 @@
+namespace Syravel.Modern.Infrastructure.Windows;
+
+public interface IIdleTimeProvider
+{
+    TimeSpan GetIdleTime();
+}

@@ -1,0 +1,7 @@
+namespace Syravel.Modern.Domain;
+
+public enum PlaybackTimingMode {
+    Compatible = 0,
+
+    Accurate = 1,
+}
