@@ -28,7 +28,7 @@ public sealed class HybridWindowsWorkflowTargetResolver : IWorkflowTargetResolve
                         await Task.Run(() => _uiAutomation.TryResolve(target), cancellationToken),
                     WorkflowTargetResolutionMethod.Image =>
                         await Task.Run(() => _image.TryResolve(target, assets, cancellationToken), cancellationToken),
-                    WorkflowTargetResolutionMethod.Coordinate =>
+                    WorkflowTargetResolutionMethod.Coordinates =>
                         ResolveCoordinates(target),
                     _ => null
                 };
@@ -57,12 +57,12 @@ public sealed class HybridWindowsWorkflowTargetResolver : IWorkflowTargetResolve
             WorkflowTargetStrategy.Image => [
                 WorkflowTargetResolutionMethod.Image,
                 WorkflowTargetResolutionMethod.UiAutomation,
-                WorkflowTargetResolutionMethod.Coordinate],
-            WorkflowTargetStrategy.Coordinate => [WorkflowTargetResolutionMethod.Coordinate],
+                WorkflowTargetResolutionMethod.Coordinates],
+            WorkflowTargetStrategy.Coordinates => [WorkflowTargetResolutionMethod.Coordinates],
             _ => [
                 WorkflowTargetResolutionMethod.UiAutomation,
                 WorkflowTargetResolutionMethod.Image,
-                WorkflowTargetResolutionMethod.Coordinate]
+                WorkflowTargetResolutionMethod.Coordinates]
         };
     }
 
@@ -74,7 +74,7 @@ public sealed class HybridWindowsWorkflowTargetResolver : IWorkflowTargetResolve
         return new WorkflowTargetResolution(
             x,
             y,
-            WorkflowTargetResolutionMethod.Coordinate,
+            WorkflowTargetResolutionMethod.Coordinates,
             1,
             "Stored coordinate fallback");
     }

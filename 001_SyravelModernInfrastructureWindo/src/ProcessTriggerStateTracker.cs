@@ -16,7 +16,7 @@ public sealed class ProcessTriggerStateTracker
         ArgumentNullException.ThrowIfNull(triggers);
         ArgumentNullException.ThrowIfNull(processSnapshot);
 
-        _triggers = triggers.Where(trigger => trigger.Type is TriggerType.ProcessStarted or TriggerType.ProcessExited).ToList();
+        _triggers = triggers.Where(trigger => trigger.Type is TriggerType.ProcessStarted or TriggerType.ProcessStopped).ToList();
         _processSnapshot = processSnapshot;
         _previousStates = _triggers.ToDictionary(
             trigger => trigger.Name,
@@ -35,7 +35,7 @@ public sealed class ProcessTriggerStateTracker
             {
                 triggered.Add(trigger);
             }
-            else if (trigger.Type is TriggerType.ProcessExited && !isRunning && wasRunning)
+            else if (trigger.Type is TriggerType.ProcessStopped && !isRunning && wasRunning)
             {
                 triggered.Add(trigger);
             }

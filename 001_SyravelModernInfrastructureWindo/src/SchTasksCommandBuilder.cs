@@ -107,7 +107,7 @@ public sealed class SchTasksCommandBuilder
             arguments.Add(ToSchedulerMonthDay(monthlyDay.Value));
         }
 
-        if (frequency == SchedulerFrequency.OnIdle)
+        if (frequency == SchedulerFrequency.AtIdle)
         {
             arguments.Add("/I");
             arguments.Add(ToSchedulerIdleMinutes(idleMinutes));
@@ -428,21 +428,21 @@ public sealed class SchTasksCommandBuilder
             SchedulerFrequency.Daily => "DAILY",
             SchedulerFrequency.Weekly => "WEEKLY",
             SchedulerFrequency.Monthly => "MONTHLY",
-            SchedulerFrequency.OnUserLogon => "ONLOGON",
-            SchedulerFrequency.OnSystemStartup => "ONSTART",
-            SchedulerFrequency.OnIdle => "ONIDLE",
+            SchedulerFrequency.AtLogon => "ONLOGON",
+            SchedulerFrequency.AtStartup => "ONSTART",
+            SchedulerFrequency.AtIdle => "ONIDLE",
             _ => throw new ArgumentOutOfRangeException(nameof(frequency), frequency, null)
         };
 
     private static bool RequiresStartTime(SchedulerFrequency frequency) =>
-        frequency is not SchedulerFrequency.OnUserLogon
-            and not SchedulerFrequency.OnSystemStartup
-            and not SchedulerFrequency.OnIdle;
+        frequency is not SchedulerFrequency.AtLogon
+            and not SchedulerFrequency.AtStartup
+            and not SchedulerFrequency.AtIdle;
 
     private static bool AllowsDateRange(SchedulerFrequency frequency) =>
-        frequency is not SchedulerFrequency.OnUserLogon
-            and not SchedulerFrequency.OnSystemStartup
-            and not SchedulerFrequency.OnIdle;
+        frequency is not SchedulerFrequency.AtLogon
+            and not SchedulerFrequency.AtStartup
+            and not SchedulerFrequency.AtIdle;
 
     private static string ToSchedulerDay(DayOfWeek day) =>
         day switch

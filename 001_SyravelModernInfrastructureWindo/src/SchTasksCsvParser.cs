@@ -52,19 +52,19 @@ public static class SchTasksCsvParser
             }
 
             tasks.Add(new ScheduledTaskInfo(
-                taskName: taskName,
-                nextRun: GetField(fields, nextRunIndex),
-                status: GetField(fields, statusIndex),
-                lastResult: GetField(fields, lastRunIndex),
-                taskToRun: GetField(fields, taskToRunIndex),
-                frequency: ParseFrequency(GetField(fields, scheduleTypeIndex)),
-                startTime: ParseTime(GetField(fields, startTimeIndex)),
-                weeklyDay: ParseWeeklyDay(GetField(fields, daysIndex)),
-                startDate: ParseDate(GetField(fields, startDateIndex)),
-                endDate: ParseDate(GetField(fields, endDateIndex)),
-                dayOfMonth: ParseMonthlyDay(GetField(fields, daysIndex)),
-                taskFolder: taskFolder,
-                idleMinutes: ParseIdleMinutes(GetField(fields, idleTimeIndex))));
+                Name: taskName,
+                NextRunTime: GetField(fields, nextRunIndex),
+                Status: GetField(fields, statusIndex),
+                LastRunTime: GetField(fields, lastRunIndex),
+                TaskToRun: GetField(fields, taskToRunIndex),
+                Frequency: ParseFrequency(GetField(fields, scheduleTypeIndex)),
+                StartTime: ParseTime(GetField(fields, startTimeIndex)),
+                WeeklyDay: ParseWeeklyDay(GetField(fields, daysIndex)),
+                StartDate: ParseDate(GetField(fields, startDateIndex)),
+                EndDate: ParseDate(GetField(fields, endDateIndex)),
+                MonthlyDay: ParseMonthlyDay(GetField(fields, daysIndex)),
+                TaskFolder: taskFolder,
+                IdleMinutes: ParseIdleMinutes(GetField(fields, idleTimeIndex))));
         }
 
         return tasks;
@@ -83,19 +83,19 @@ public static class SchTasksCsvParser
             }
 
             tasks.Add(new ScheduledTaskInfo(
-                taskName: taskName,
-                nextRun: GetField(fields, taskNameIndex + 1),
-                status: GetField(fields, taskNameIndex + 2),
-                lastResult: GetField(fields, taskNameIndex + 4),
-                taskToRun: GetField(fields, taskNameIndex + 7),
-                frequency: ParseFrequency(GetField(fields, taskNameIndex + 17)),
-                startTime: ParseTime(GetField(fields, taskNameIndex + 18)),
-                weeklyDay: ParseWeeklyDay(GetField(fields, taskNameIndex + 21)),
-                startDate: ParseDate(GetField(fields, taskNameIndex + 19)),
-                endDate: ParseDate(GetField(fields, taskNameIndex + 20)),
-                dayOfMonth: ParseMonthlyDay(GetField(fields, taskNameIndex + 21)),
-                taskFolder: taskFolder,
-                idleMinutes: ParseIdleMinutes(GetField(fields, taskNameIndex + 11))));
+                Name: taskName,
+                NextRunTime: GetField(fields, taskNameIndex + 1),
+                Status: GetField(fields, taskNameIndex + 2),
+                LastRunTime: GetField(fields, taskNameIndex + 4),
+                TaskToRun: GetField(fields, taskNameIndex + 7),
+                Frequency: ParseFrequency(GetField(fields, taskNameIndex + 17)),
+                StartTime: ParseTime(GetField(fields, taskNameIndex + 18)),
+                WeeklyDay: ParseWeeklyDay(GetField(fields, taskNameIndex + 21)),
+                StartDate: ParseDate(GetField(fields, taskNameIndex + 19)),
+                EndDate: ParseDate(GetField(fields, taskNameIndex + 20)),
+                MonthlyDay: ParseMonthlyDay(GetField(fields, taskNameIndex + 21)),
+                TaskFolder: taskFolder,
+                IdleMinutes: ParseIdleMinutes(GetField(fields, taskNameIndex + 11))));
         }
 
         return tasks;
@@ -210,7 +210,7 @@ public static class SchTasksCsvParser
             "MONTHLY" => SchedulerFrequency.Monthly,
             "ATLOGON" or "ONLOGON" or "LOGON" => SchedulerFrequency.AtLogon,
             "ONSTART" or "STARTUP" or "ATSTARTUP" => SchedulerFrequency.AtStartup,
-            "IDLE" or "ATIDLE" or "ONIDLE" or "ATIDLETIME" => SchedulerFrequency.OnIdle,
+            "IDLE" or "ATIDLE" or "ONIDLE" or "ATIDLETIME" => SchedulerFrequency.AtIdle,
             _ => null
         };
     }

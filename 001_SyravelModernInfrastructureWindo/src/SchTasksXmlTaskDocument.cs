@@ -125,7 +125,7 @@ internal sealed class SchTasksXmlTaskDocument
             StartDate = trigger is null ? task.StartDate : trigger.StartDate,
             EndDate = trigger is null ? task.EndDate : trigger.EndDate,
             MonthlyDay = trigger is null ? task.MonthlyDay : trigger.MonthlyDay,
-            IdleMinutes = trigger is null || trigger.Frequency == SchedulerFrequency.OnIdle
+            IdleMinutes = trigger is null || trigger.Frequency == SchedulerFrequency.AtIdle
                 ? idleMinutes ?? task.IdleMinutes
                 : null,
             RunWithHighestPrivileges = runWithHighestPrivileges ?? task.RunWithHighestPrivileges,
@@ -200,7 +200,7 @@ internal sealed class SchTasksXmlTaskDocument
         var representableTrigger = RequireSingleRepresentableTrigger();
         var currentFrequency = ParseTrigger(representableTrigger)?.Frequency;
         var shouldRebuildTrigger = currentFrequency != task.Frequency
-            || task.Frequency is not (SchedulerFrequency.Logon or SchedulerFrequency.Startup or SchedulerFrequency.OnIdle);
+            || task.Frequency is not (SchedulerFrequency.AtLogon or SchedulerFrequency.AtStartup or SchedulerFrequency.AtIdle);
 
         if (shouldRebuildTrigger)
         {
@@ -210,7 +210,7 @@ internal sealed class SchTasksXmlTaskDocument
         }
 
         SetRunLevel(task.RunWithHighestPrivileges);
-        if (task.Frequency == SchedulerFrequency.OnIdle)
+        if (task.Frequency == SchedulerFrequency.AtIdle)
         {
             SetIdleMinutes(task.IdleMinutes);
         }
@@ -242,7 +242,7 @@ internal sealed class SchTasksXmlTaskDocument
             new XElement(xmlNamespace + "StartWhenAvailable", "true"),
             new XElement(xmlNamespace + "RunOnlyIfNetworkAvailable", "false"));
 
-        if (frequency == SchedulerFrequency.OnIdle)
+        if (frequency == SchedulerFrequency.AtIdle)
         {
             settings.Add(CreateIdleSettings(
                 xmlNamespace,
@@ -278,13 +278,13 @@ internal sealed class SchTasksXmlTaskDocument
             SchedulerFrequency.Daily => CreateDailyTrigger(xmlNamespace, task),
             SchedulerFrequency.Weekly => CreateWeeklyTrigger(xmlNamespace, task),
             SchedulerFrequency.Monthly => CreateMonthlyTrigger(xmlNamespace, task),
-            SchedulerFrequency.Logon => new XElement(
+            SchedulerFrequency.AtLogon => new XElement(
                 xmlNamespace + "LogonTrigger",
                 new XElement(xmlNamespace + "Enabled", "true")),
-            SchedulerFrequency.Startup => new XElement(
+            SchedulerFrequency.AtStartup => new XElement(
                 xmlNamespace + "BootTrigger",
                 new XElement(xmlNamespace + "Enabled", "true")),
-            SchedulerFrequency.OnIdle => new XElement(
+            SchedulerFrequency.AtIdle => new XElement(
                 xmlNamespace + "IdleTrigger",
                 new XElement(xmlNamespace + "Enabled", "true")),
             _ => throw new ArgumentOutOfRangeException(nameof(task), task.Frequency, null),
@@ -497,7 +497,7 @@ internal sealed class SchTasksXmlTaskDocument
             return null;
         }
 
-        if (frequency is SchedulerFrequency.Logon or SchedulerFrequency.Startup or SchedulerFrequency.OnIdle)
+        if (frequency is SchedulerFrequency.AtLogon or SchedulerFrequency.AtStartup or SchedulerFrequency.AtIdle)
         {
             return new TriggerDetails(frequency.Value, null, null, null, null, null);
         }
@@ -529,9 +529,9 @@ internal sealed class SchTasksXmlTaskDocument
         return trigger.Name.LocalName switch
         {
             "TimeTrigger" => SchedulerFrequency.Once,
-            "LogonTrigger" => SchedulerFrequency.Logon,
-            "BootTrigger" => SchedulerFrequency.Startup,
-            "IdleTrigger" => SchedulerFrequency.OnIdle,
+            "LogonTrigger" => SchedulerFrequency.AtLogon,
+            "BootTrigger" => SchedulerFrequency.AtStartup,
+            "IdleTrigger" => SchedulerFrequency.AtIdle,
             "CalendarTrigger" when Child(trigger, "ScheduleByDay") is not null => SchedulerFrequency.Daily,
             "CalendarTrigger" when Child(trigger, "ScheduleByWeek") is not null => SchedulerFrequency.Weekly,
             "CalendarTrigger" when Child(trigger, "ScheduleByMonth") is not null => SchedulerFrequency.Monthly,

@@ -35,7 +35,7 @@ public sealed class WindowsFileTriggerSource : ITriggerSource
                 IncludeSubdirectories = group.Key.IncludeSubdirectories
             };
             watcher.Created += (_, _) => RaiseMatching(triggersForPath, TriggerType.FileCreated);
-            watcher.Changed += (_, _) => RaiseMatching(triggersForPath, TriggerType.FileModified);
+            watcher.Changed += (_, _) => RaiseMatching(triggersForPath, TriggerType.FileChanged);
             watcher.Deleted += (_, _) => RaiseMatching(triggersForPath, TriggerType.FileDeleted);
             watcher.Renamed += (_, _) => RaiseMatching(triggersForPath, TriggerType.FileRenamed);
             watcher.EnableRaisingEvents = true;
@@ -57,7 +57,7 @@ public sealed class WindowsFileTriggerSource : ITriggerSource
     }
 
     private static bool IsFileTrigger(TriggerDefinition trigger) =>
-        trigger.Type is TriggerType.FileCreated or TriggerType.FileModified or TriggerType.FileDeleted or TriggerType.FileRenamed;
+        trigger.Type is TriggerType.FileCreated or TriggerType.FileChanged or TriggerType.FileDeleted or TriggerType.FileRenamed;
 
     private static FileTriggerWatchKey CreateWatchKey(TriggerDefinition trigger)
     {

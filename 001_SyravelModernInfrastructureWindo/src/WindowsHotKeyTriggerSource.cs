@@ -25,7 +25,7 @@ public sealed class WindowsHotKeyTriggerSource : NativeWindow, ITriggerSource
 
         _callbacks = new TriggerCallbackDispatcher(onTriggered, cancellationToken);
         CreateHandle(new CreateParams());
-        foreach (var trigger in triggers.Where(trigger => trigger.Type == TriggerType.Hotkey))
+        foreach (var trigger in triggers.Where(trigger => trigger.Type == TriggerType.HotKey))
         {
             var hotKey = WindowsHotKey.Parse(trigger.Data);
             var id = _nextId++;

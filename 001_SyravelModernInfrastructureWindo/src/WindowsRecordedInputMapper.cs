@@ -24,9 +24,9 @@ public static class WindowsRecordedInputMapper
     {
         MacroActionType? actionType = message switch
         {
-            WmMouseMove when recordMouseMoves => MacroActionType.MovePointer,
-            WmLButtonDown => MacroActionType.MouseLeftDown,
-            WmLButtonUp => MacroActionType.MouseLeftUp,
+            WmMouseMove when recordMouseMoves => MacroActionType.MouseMove,
+            WmLButtonDown => MacroActionType.MouseDown,
+            WmLButtonUp => MacroActionType.MouseUp,
             WmRButtonDown => MacroActionType.MouseRightDown,
             WmRButtonUp => MacroActionType.MouseRightUp,
             WmMButtonDown => MacroActionType.MouseMiddleDown,

@@ -21,4 +21,10 @@ public enum MacroActionType {
     Wait = 17,
     SetClipboardText = 18,
     TypeText = 19,
+    FocusWindow = 20,
+    FocusNextWindow = 21,
+    FocusPreviousWindow = 22,
+    WaitForPixelColor = 23,
+    WaitForImage = 24,
+    Jump = 25,
 }

@@ -12,7 +12,7 @@ public sealed class AiPlanScriptFactory
     public MacroScript CreateScript(
         AiRunPlan plan,
         string? scriptName = null,
-        PlaybackTimingMode playbackTimingMode = PlaybackTimingMode.Safe)
+        PlaybackTimingMode playbackTimingMode = PlaybackTimingMode.Compatible)
     {
         ArgumentNullException.ThrowIfNull(plan);
 
@@ -37,8 +37,8 @@ public sealed class AiPlanScriptFactory
         return new MacroScript(
             name,
             plan.Actions.Select(action => action.Action.Normalize()).ToList(),
-            loopCount: 2,
-            meta: meta)
+            schemaVersion: 2,
+            metadata: meta)
             .WithPlaybackTimingMode(playbackTimingMode);
     }
 }

@@ -110,8 +110,8 @@ public sealed class AiRunPlanParser
             action,
             dto.Reason ?? string.Empty,
             MacroActionCatalog.Get(action.Type).RequiresApprovalWhenAiGenerated
-                ? AiApprovalRequirement.Required
-                : AiApprovalRequirement.NotRequired);
+                ? AiApprovalRequirement.RiskyStep
+                : AiApprovalRequirement.None);
     }
 
     /// <summary>

@@ -30,10 +30,10 @@ public sealed class MacroScriptMerger
         var metadata = MergeMetadata(current.Metadata, imported.Metadata);
         // Custom timing survives only when both scripts use it; every other combination falls back
         // to HumanLike.
-        var mode = current.PlaybackTimingMode == PlaybackTimingMode.Custom &&
-                   imported.PlaybackTimingMode == PlaybackTimingMode.Custom
-                ? PlaybackTimingMode.Custom
-                : PlaybackTimingMode.HumanLike;
+        var mode = current.PlaybackTimingMode == PlaybackTimingMode.Accurate &&
+                   imported.PlaybackTimingMode == PlaybackTimingMode.Accurate
+                ? PlaybackTimingMode.Accurate
+                : PlaybackTimingMode.Compatible;
         metadata = PlaybackTimingMetadata.WithMode(metadata, mode);
         return new MacroScript(
             current.Name,

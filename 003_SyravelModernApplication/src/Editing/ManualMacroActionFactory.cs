@@ -32,12 +32,11 @@ public static class ManualMacroActionFactory
     /// </summary>
     private static bool RequiresText(MacroActionType type) => type switch
     {
-        MacroActionType.ScrollUp or
-        MacroActionType.ScrollDown or
+        MacroActionType.MouseWheelUp or
+        MacroActionType.MouseWheelDown or
         MacroActionType.TypeText or
         MacroActionType.Wait or
-        MacroActionType.ClipboardCopy or
-        MacroActionType.ClipboardCut => true,
+        MacroActionType.SetClipboardText => true,
         _ => false
     };
 }

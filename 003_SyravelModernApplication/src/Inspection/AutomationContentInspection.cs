@@ -156,7 +156,7 @@ public sealed class AutomationContentInspector
         List<AutomationContentFinding> findings)
     {
         var descriptor = MacroActionCatalog.Get(action.Type);
-        if (descriptor.RiskLevel == MacroActionRiskLevel.Destructive)
+        if (descriptor.RiskLevel == MacroActionRiskLevel.Risky)
         {
             findings.Add(new AutomationContentFinding(
                 "risky-action",
@@ -164,7 +164,7 @@ public sealed class AutomationContentInspector
                 location,
                 $"The action can run {descriptor.DisplayName.ToLowerInvariant()} operations."));
         }
-        else if (descriptor.RiskLevel == MacroActionRiskLevel.Moderate)
+        else if (descriptor.RiskLevel == MacroActionRiskLevel.Medium)
         {
             findings.Add(new AutomationContentFinding(
                 "text-output",

@@ -49,7 +49,7 @@ public sealed class RunLogBuilder {
 			RunLogEntryKind.Approval,
 			DateTimeOffset.UtcNow,
 			TimeSpan.Zero,
-			approved ? RunLogEntryStatus.Approved : RunLogEntryStatus.Rejected,
+			approved ? RunLogEntryStatus.Approved : RunLogEntryStatus.Denied,
 			null,
 			_redactor.Redact(detail)));
 	}

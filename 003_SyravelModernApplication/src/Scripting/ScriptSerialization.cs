@@ -204,8 +204,8 @@ public sealed class LegacyMacroScriptExporter
     {
         return type switch
         {
-            MacroActionType.TypeTextWithKeys => "SendKeys",
-            MacroActionType.CommandPrompt => "CmdPrompt",
+            MacroActionType.SendText => "SendKeys",
+            MacroActionType.Command => "CmdPrompt",
             _ => type.ToString()
         };
     }
@@ -283,12 +283,12 @@ public sealed class LegacyMacroScriptImporter
         var trimmed = value.Trim();
         if (string.Equals(trimmed, "SendKeys", StringComparison.OrdinalIgnoreCase))
         {
-            return MacroActionType.TypeTextWithKeys;
+            return MacroActionType.SendText;
         }
 
         if (string.Equals(trimmed, "CmdPrompt", StringComparison.OrdinalIgnoreCase))
         {
-            return MacroActionType.CommandPrompt;
+            return MacroActionType.Command;
         }
 
         return Enum.TryParse<MacroActionType>(trimmed, true, out var parsed)

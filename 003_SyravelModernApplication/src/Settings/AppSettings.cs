@@ -37,7 +37,7 @@ public sealed record AppSettings(
     bool AiScreenContextEnabled = false,
     int AiAgentMaxTurns = 12,
     bool AiUnattendedAgentEnabled = false,
-    PlaybackTimingMode NewMacroPlaybackTimingMode = PlaybackTimingMode.Compensate,
+    PlaybackTimingMode NewMacroPlaybackTimingMode = PlaybackTimingMode.Accurate,
     string? PresentedLegalNoticeVersion = null,
     bool AutomaticallyCheckForUpdates = true,
     DateTimeOffset? LastUpdateCheckUtc = null,
@@ -48,10 +48,10 @@ public sealed record AppSettings(
 
     /// <summary>
     /// This overload ignores CompensatePlaybackTiming: compensation is on only when the given mode
-    /// is Compensate.
+    /// is Accurate.
     /// </summary>
     public PlaybackOptions ToPlaybackOptions(PlaybackTimingMode timingMode) =>
-        new(RepeatPlaybackCount, PlaybackSpeedMultiplier, timingMode == PlaybackTimingMode.Compensate);
+        new(RepeatPlaybackCount, PlaybackSpeedMultiplier, timingMode == PlaybackTimingMode.Accurate);
 
     public AiPlanningOptions ToAiPlanningOptions() => new(AiFeaturesEnabled, AiModel);
 

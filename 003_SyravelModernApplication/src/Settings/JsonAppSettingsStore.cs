@@ -118,7 +118,7 @@ public sealed class JsonAppSettingsStore : IAppSettingsStore
             AiAgentMaxTurns = Math.Clamp(settings.AiAgentMaxTurns, 1, 30),
             NewMacroPlaybackTimingMode = Enum.IsDefined(settings.NewMacroPlaybackTimingMode)
                 ? settings.NewMacroPlaybackTimingMode
-                : PlaybackTimingMode.ExactTiming,
+                : PlaybackTimingMode.Accurate,
             LanguageCode = Localization.SupportedLanguageCatalog.NormalizeCode(settings.LanguageCode),
             RecentScriptPaths = settings.RecentScriptPaths?
                 .Where(path => !string.IsNullOrWhiteSpace(path))

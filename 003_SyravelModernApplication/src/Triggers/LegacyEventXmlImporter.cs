@@ -89,11 +89,11 @@ public sealed class LegacyEventXmlImporter
         // null, and the event is skipped.
         return triggerType.Trim() switch
         {
-            "HotKeyTrigger" => (TriggerType.Hotkey, triggerData.Trim()),
+            "HotKeyTrigger" => (TriggerType.HotKey, triggerData.Trim()),
             "IdleMonitorTrigger" => (TriggerType.Idle, triggerData.Trim()),
             "FileMonitorTrigger" => MapFileTrigger(triggerData),
             "ProcessMonitorTrigger" => MapProcessTrigger(triggerData),
-            "Clipboard" => (TriggerType.Clipboard, triggerData.Trim()),
+            "Clipboard" => (TriggerType.ClipboardText, triggerData.Trim()),
             _ => null
         };
     }
@@ -178,8 +178,8 @@ public sealed class LegacyEventXmlImporter
         // "300" gives "Idle 300s".
         return type switch
         {
-            TriggerType.Hotkey => $"Hotkey {data}",
-            TriggerType.Clipboard => $"Clipboard {data}",
+            TriggerType.HotKey => $"Hotkey {data}",
+            TriggerType.ClipboardText => $"Clipboard {data}",
             TriggerType.FileCreated => $"File created {FileTriggerData.Parse(data).Path}",
             TriggerType.FileChanged => $"File changed {FileTriggerData.Parse(data).Path}",
             TriggerType.FileDeleted => $"File deleted {FileTriggerData.Parse(data).Path}",

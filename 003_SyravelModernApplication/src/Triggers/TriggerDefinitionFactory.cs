@@ -39,8 +39,8 @@ public static class TriggerDefinitionFactory
         // prefix throws and lists the accepted ones.
         var type = prefix switch
         {
-            "hotkey" => TriggerType.Hotkey,
-            "clipboard" => TriggerType.Clipboard,
+            "hotkey" => TriggerType.HotKey,
+            "clipboard" => TriggerType.ClipboardText,
             "folder" or "file-created" => TriggerType.FileCreated,
             "file-changed" => TriggerType.FileChanged,
             "file-deleted" => TriggerType.FileDeleted,
@@ -90,8 +90,8 @@ public static class TriggerDefinitionFactory
     /// </summary>
     private static string CreateName(TriggerType type, string data) => type switch
     {
-        TriggerType.Hotkey => $"Hotkey {data}",
-        TriggerType.Clipboard => $"Clipboard {data}",
+        TriggerType.HotKey => $"Hotkey {data}",
+        TriggerType.ClipboardText => $"Clipboard {data}",
         TriggerType.FileCreated => $"File created {FileTriggerData.Parse(data).Path}",
         TriggerType.FileChanged => $"File changed {FileTriggerData.Parse(data).Path}",
         TriggerType.FileDeleted => $"File deleted {FileTriggerData.Parse(data).Path}",

@@ -27,7 +27,7 @@ public static class TriggerDraftValidator
         // TriggerType values not listed here get no data check.
         switch (type)
         {
-            case TriggerType.Hotkey:
+            case TriggerType.HotKey:
                 AddIfBlank(errors, triggerData, "Hotkey is required.");
                 break;
             case TriggerType.Idle:
@@ -44,7 +44,7 @@ public static class TriggerDraftValidator
             case TriggerType.ProcessStarted or TriggerType.ProcessStopped:
                 AddIfBlank(errors, triggerData, "Process is required.");
                 break;
-            case TriggerType.Clipboard:
+            case TriggerType.ClipboardText:
                 AddIfBlank(errors, triggerData, "Clipboard text is required.");
                 break;
         }

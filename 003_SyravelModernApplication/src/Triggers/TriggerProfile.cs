@@ -9,7 +9,7 @@ namespace Syravel.Modern.Application.Triggers;
 public sealed record TriggerProfile(
     string Name,
     IReadOnlyList<TriggerDefinition> Triggers,
-    int SchemaVersion = CurrentSchemaVersion)
+    int SchemaVersion = TriggerProfile.CurrentSchemaVersion)
 {
     public const int CurrentSchemaVersion = 1;
 

@@ -24,7 +24,7 @@ public sealed record DesktopAgentObservation(
     public DesktopAgentAction MapToDesktop(DesktopAgentAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        if (action.Kind is DesktopAgentActionKind.TaskComplete or DesktopAgentActionKind.NeedsHuman
+        if (action.Kind is DesktopAgentActionKind.Complete or DesktopAgentActionKind.Fail
             or DesktopAgentActionKind.Wait) return action;
         var (x, y) = MapPointToDesktop(action.X, action.Y);
         return action with { X = x, Y = y };

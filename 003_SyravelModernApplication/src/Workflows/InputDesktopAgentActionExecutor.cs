@@ -43,13 +43,13 @@ public sealed class InputDesktopAgentActionExecutor : IDesktopAgentActionExecuto
         switch (action.Kind)
         {
             case DesktopAgentActionKind.Click:
-                await ExecuteInputAsync(MacroActionType.MouseClick, action.X, action.Y, string.Empty, cancellationToken);
+                await ExecuteInputAsync(MacroActionType.Click, action.X, action.Y, string.Empty, cancellationToken);
                 break;
             case DesktopAgentActionKind.DoubleClick:
-                await ExecuteInputAsync(MacroActionType.MouseDoubleClick, action.X, action.Y, string.Empty, cancellationToken);
+                await ExecuteInputAsync(MacroActionType.DoubleClick, action.X, action.Y, string.Empty, cancellationToken);
                 break;
             case DesktopAgentActionKind.RightClick:
-                await ExecuteInputAsync(MacroActionType.MouseRightClick, action.X, action.Y, string.Empty, cancellationToken);
+                await ExecuteInputAsync(MacroActionType.RightClick, action.X, action.Y, string.Empty, cancellationToken);
                 break;
             case DesktopAgentActionKind.Move:
                 await ExecuteInputAsync(MacroActionType.MouseMove, action.X, action.Y, string.Empty, cancellationToken);
@@ -60,7 +60,7 @@ public sealed class InputDesktopAgentActionExecutor : IDesktopAgentActionExecuto
             case DesktopAgentActionKind.Scroll:
                 await ExecuteInputAsync(MacroActionType.MouseMove, action.X, action.Y, string.Empty, cancellationToken);
                 await ExecuteInputAsync(
-                    action.ScrollDelta >= 0 ? MacroActionType.ScrollUp : MacroActionType.ScrollDown,
+                    action.ScrollDelta >= 0 ? MacroActionType.MouseWheelUp : MacroActionType.MouseWheelDown,
                     action.X, action.Y, action.ScrollDelta.ToString(CultureInfo.InvariantCulture), cancellationToken);
                 break;
             case DesktopAgentActionKind.TypeText:
@@ -88,7 +88,7 @@ public sealed class InputDesktopAgentActionExecutor : IDesktopAgentActionExecuto
     /// </summary>
     private async Task FocusTargetAsync(DesktopAgentAction action, CancellationToken cancellationToken)
     {
-        await ExecuteInputAsync(MacroActionType.MouseClick, action.X, action.Y, string.Empty, cancellationToken);
+        await ExecuteInputAsync(MacroActionType.Click, action.X, action.Y, string.Empty, cancellationToken);
         await Task.Delay(TimeSpan.FromMilliseconds(75), cancellationToken);
     }
 

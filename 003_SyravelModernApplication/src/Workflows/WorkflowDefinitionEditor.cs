@@ -121,7 +121,7 @@ public sealed class WorkflowDefinitionEditor
     {
       WorkflowStepContainer.Then when parent.Kind == WorkflowStepKind.If => parent with { ThenSteps = [.. parent.ThenSteps, step] },
       WorkflowStepContainer.Else when parent.Kind == WorkflowStepKind.If => parent with { ElseSteps = [.. parent.ElseSteps, step] },
-      WorkflowStepContainer.Body when parent.Kind == WorkflowStepKind.ForEach => parent with { Body = [.. parent.Body, step] },
+      WorkflowStepContainer.Body when parent.Kind == WorkflowStepKind.Loop => parent with { Body = [.. parent.Body, step] },
       _ => throw new InvalidOperationException("The selected step does not support that child container.")
     };
 
@@ -155,7 +155,7 @@ public sealed class WorkflowDefinitionEditor
     {
       WorkflowStepContainer.Then when parent.Kind == WorkflowStepKind.If => parent with { ThenSteps = [.. parent.ThenSteps, .. steps] },
       WorkflowStepContainer.Else when parent.Kind == WorkflowStepKind.If => parent with { ElseSteps = [.. parent.ElseSteps, .. steps] },
-      WorkflowStepContainer.Body when parent.Kind == WorkflowStepKind.ForEach => parent with { Body = [.. parent.Body, .. steps] },
+      WorkflowStepContainer.Body when parent.Kind == WorkflowStepKind.Loop => parent with { Body = [.. parent.Body, .. steps] },
       _ => throw new InvalidOperationException("The selected step does not support that child container.")
     };
 
