@@ -88,7 +88,8 @@ public static class WindowsVirtualKeyMapper
             return false;
         }
 
-        vk = (int)key;
+        vk = parsedNative ? vk : (int)key;
+        key = (WindowsForms.Keys)vk;
         if (vk is <= 0 or > 255)
         {
             key = default;

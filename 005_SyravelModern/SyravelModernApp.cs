@@ -1,0 +1,251 @@
+/*
+ * Runs the modern program once: parses the command line, keeps one primary instance (a lock file
+ * in the data folder; a second copy that may not start tells the running one over a named pipe), loads the settings and
+ * imports the legacy recent scripts once, shows the legal notice once on an interactive start,
+ * then plays the script given on the command line or offers the recent-scripts menu. Every
+ * playback goes through the shared ExecutionCoordinator, is logged through RunLogBuilder into
+ * runs.json, and remembers the script path in the settings.
+ */
+using System.IO.Pipes;
+using Syravel.Modern.Application;
+using Syravel.Modern.Application.Execution;
+using Syravel.Modern.Application.Playback;
+using Syravel.Modern.Application.RunHistory;
+using Syravel.Modern.Application.Scripting;
+using Syravel.Modern.Application.Settings;
+using Syravel.Modern.Domain;
+#if WINDOWS
+using Syravel.Modern.Infrastructure.Windows;
+#endif
+
+namespace Syravel.Modern;
+
+public sealed class SyravelModernApp
+{
+    private const string InstanceName = "Syravel.Modern.PrimaryInstance";
+    private readonly string _dataFolder;
+    private readonly string _legacyFolder;
+    private readonly IInputActionExecutor _input;
+    private readonly TextReader _in;
+    private readonly TextWriter _out;
+    private readonly JsonAppSettingsStore _settingsStore;
+    private readonly JsonRunLogStore _runLogStore;
+    private readonly RunLogBuilder _runLogBuilder = new(new RunLogRedactor());
+    private readonly StartupScriptLoader _scriptLoader = new();
+    private readonly ExecutionCoordinator _coordinator;
+    private AppSettings _settings = new();
+
+    public SyravelModernApp(string dataFolder, string legacyFolder, IInputActionExecutor input, TextReader @in, TextWriter @out)
+    {
+        _dataFolder = dataFolder;
+        _legacyFolder = legacyFolder;
+        _input = input ?? throw new ArgumentNullException(nameof(input));
+        _in = @in;
+        _out = @out;
+        _settingsStore = new JsonAppSettingsStore(Path.Combine(dataFolder, "settings.json"));
+        _runLogStore = new JsonRunLogStore(Path.Combine(dataFolder, "runs.json"));
+        _coordinator = new ExecutionCoordinator(Path.Combine(dataFolder, "execution.lease"));
+    }
+
+    public void StopActivePlayback() => _coordinator.StopActive();
+
+    public async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken)
+    {
+        var request = StartupPlaybackRequest.Parse(args);
+        var automated = request.CloseAfterPlayback;
+        Directory.CreateDirectory(_dataFolder);
+        using var instance = TryOwnPrimaryInstance();
+        var ownsPrimaryInstance = instance is not null;
+        var decision = StartupInstancePolicy.Decide(request, ownsPrimaryInstance);
+        if (!decision.CanStart)
+        {
+            if (decision.ShouldNotifyExistingInstance)
+                await NotifyPrimaryInstanceAsync(cancellationToken);
+            return 0;
+        }
+
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var listener = ownsPrimaryInstance ? ListenForOtherStartsAsync(lifetime.Token) : Task.CompletedTask;
+        try
+        {
+            await LoadSettingsAsync(automated, cancellationToken);
+            if (request.PlayOnStartup && request.ScriptPath is { } scriptPath)
+            {
+                var completed = await PlayPathAsync(scriptPath, queued: true, cancellationToken);
+                if (request.CloseAfterPlayback)
+                    return completed ? 0 : 1;
+            }
+
+            await RunMenuAsync(request, cancellationToken);
+            return 0;
+        }
+        finally
+        {
+            await lifetime.CancelAsync();
+            await listener;
+            _coordinator.Dispose();
+        }
+    }
+
+    private async Task LoadSettingsAsync(bool automated, CancellationToken cancellationToken)
+    {
+        _settings = await _settingsStore.LoadAsync(cancellationToken);
+        var legacyPaths = await new LegacyRecentScriptsXmlImporter().ImportAsync(
+            Path.Combine(_legacyFolder, "RecentScripts.xml"), cancellationToken);
+        var migrated = LegacyRecentScriptsMigration.Apply(_settings, legacyPaths);
+        if (!ReferenceEquals(migrated, _settings))
+        {
+            _settings = migrated;
+            await _settingsStore.SaveAsync(_settings, cancellationToken);
+        }
+
+        if (LegalNoticePolicy.ShouldPresent(_settings, automated))
+        {
+            _out.WriteLine("Syravel controls your mouse and keyboard. Use it only on computers and programs you may automate, and stop any playback with Ctrl+C.");
+            _settings = _settings with { PresentedLegalNoticeVersion = LegalNoticePolicy.CurrentNoticeVersion };
+            await _settingsStore.SaveAsync(_settings, cancellationToken);
+        }
+
+#if WINDOWS
+        if (_settings.StartWithWindows)
+            WindowsStartupRegistrationManager.RegisterDefault(Environment.ProcessPath!);
+        else
+            WindowsStartupRegistrationManager.UnregisterDefault();
+#endif
+    }
+
+    private async Task RunMenuAsync(StartupPlaybackRequest request, CancellationToken cancellationToken)
+    {
+        if (StartupWorkspacePolicy.ShouldRestorePreviousDocument(_settings, request.ScriptPath))
+        {
+            try
+            {
+                var script = await _scriptLoader.LoadAsync(_settings.LastScriptPath!, cancellationToken);
+                _out.WriteLine($"Opened {script.Name} ({_settings.LastScriptPath})");
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ScriptFormatException or InvalidOperationException)
+            {
+                _out.WriteLine($"The last script could not be opened: {exception.Message}");
+            }
+        }
+
+        var selector = new RecentScriptSelector();
+        while (true)
+        {
+            _out.WriteLine(selector.FormatMenu(_settings));
+            _out.WriteLine("Type a number to play that script, or an empty line to quit.");
+            var choice = await _in.ReadLineAsync(cancellationToken);
+            if (string.IsNullOrWhiteSpace(choice))
+                return;
+
+            if (selector.Select(_settings, choice) is { } path)
+                await PlayPathAsync(path, queued: false, cancellationToken);
+            else
+                _out.WriteLine($"No recent script is numbered {choice.Trim()}.");
+        }
+    }
+
+    /// <summary>
+    /// Plays one file and logs the run; queued playback waits its turn, menu playback reports Busy.
+    /// Returns whether the run completed.
+    /// </summary>
+    private async Task<bool> PlayPathAsync(string path, bool queued, CancellationToken cancellationToken)
+    {
+        var fullPath = Path.GetFullPath(path);
+        MacroScript script;
+        try
+        {
+            script = await _scriptLoader.LoadAsync(fullPath, cancellationToken);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ScriptFormatException or InvalidOperationException)
+        {
+            _out.WriteLine($"Cannot play {fullPath}: {exception.Message}");
+            return false;
+        }
+
+        var run = _runLogBuilder.Start(script.Name, RunInitiator.User);
+        var player = new MacroScriptPlayer(new RunLoggingInputActionExecutor(_input, _runLogBuilder, run));
+        Func<CancellationToken, Task> play = token => player.PlayAsync(script, _settings.ToPlaybackOptions(script.PlaybackTimingMode), token);
+        RunLogCompletionStatus completion;
+        try
+        {
+            var status = queued
+                ? await _coordinator.RunQueuedAsync(play, cancellationToken)
+                : await _coordinator.TryRunAsync(play, cancellationToken);
+            if (status == ExecutionRunStatus.Busy)
+            {
+                _out.WriteLine("Another playback is running; try again when it ends.");
+                return false;
+            }
+
+            completion = status == ExecutionRunStatus.Completed ? RunLogCompletionStatus.Completed : RunLogCompletionStatus.Cancelled;
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _out.WriteLine($"Playback of {script.Name} failed: {exception.Message}");
+            completion = RunLogCompletionStatus.Failed;
+        }
+
+        _runLogBuilder.Complete(run, completion);
+        await _runLogStore.AppendAsync(run, CancellationToken.None);
+        _settings = _settings.RememberScriptPath(fullPath);
+        await _settingsStore.SaveAsync(_settings, CancellationToken.None);
+        _out.WriteLine($"{script.Name}: {completion}");
+        return completion == RunLogCompletionStatus.Completed;
+    }
+
+    /// <summary>
+    /// The primary instance holds an exclusive handle on a lock file in the data folder.
+    /// </summary>
+    private FileStream? TryOwnPrimaryInstance()
+    {
+        try
+        {
+            return new FileStream(Path.Combine(_dataFolder, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    private async Task ListenForOtherStartsAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            while (true)
+            {
+                await using var server = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await server.WaitForConnectionAsync(cancellationToken);
+                _out.WriteLine("Another start of Syravel Modern was asked for; this copy keeps running.");
+            }
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or IOException)
+        {
+        }
+    }
+
+    private static async Task NotifyPrimaryInstanceAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            await using var client = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
+            await client.ConnectAsync(2000, cancellationToken);
+        }
+        catch (Exception exception) when (exception is TimeoutException or IOException)
+        {
+        }
+    }
+
+    /// <summary>Records one run-log action entry for every performed input.</summary>
+    private sealed class RunLoggingInputActionExecutor(IInputActionExecutor inner, RunLogBuilder builder, RunLog run) : IInputActionExecutor
+    {
+        public async Task ExecuteAsync(MacroAction action, double effectiveDelaySeconds, CancellationToken cancellationToken)
+        {
+            var startedAt = DateTimeOffset.UtcNow;
+            await inner.ExecuteAsync(action, effectiveDelaySeconds, cancellationToken);
+            lock (run)
+                builder.RecordAction(run, action, startedAt, DateTimeOffset.UtcNow - startedAt, RunLogEntryStatus.Completed, $"{action.Type} {action.X},{action.Y} {action.Text}".Trim());
+        }
+    }
+}
