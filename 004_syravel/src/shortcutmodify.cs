@@ -49,7 +49,7 @@ namespace syravel
             comboBox1.Items.Add(res_man.GetString("recordstart", Form1.cul) + keycombinations.keyarraytostring(keycombinations.recordstart));
             comboBox1.Items.Add(res_man.GetString("recordend", Form1.cul) + keycombinations.keyarraytostring(keycombinations.recordend));
             comboBox1.Items.Add(res_man.GetString("playstart", Form1.cul) + keycombinations.keyarraytostring(keycombinations.playstart));
-            comboBox1.Items.Add(res_man.GetString("playstart", Form1.cul) + keycombinations.keyarraytostring(keycombinations.playend));
+            comboBox1.Items.Add(res_man.GetString("playend", Form1.cul) + keycombinations.keyarraytostring(keycombinations.playend));
             comboBox1.SelectedIndex = 0;
         }
 
