@@ -3,8 +3,10 @@
  * in the data folder; a second copy that may not start tells the running one over a named pipe), loads the settings and
  * imports the legacy recent scripts once, shows the legal notice once on an interactive start,
  * then plays the script given on the command line or offers the recent-scripts menu. Every
- * playback goes through the shared ExecutionCoordinator, is logged through RunLogBuilder into
- * runs.json, and remembers the script path in the settings.
+ * playback goes through the shared ExecutionCoordinator and is logged through RunLogBuilder into
+ * runs.json; a script played by the user is remembered in the settings. Unless the start is
+ * automated, the stored triggers (a legacy Events.xml is migrated on first use) run while the
+ * program runs, each playing its bound script through the same coordinator.
  */
 using System.IO.Pipes;
 using Syravel.Modern.Application;
@@ -13,6 +15,8 @@ using Syravel.Modern.Application.Playback;
 using Syravel.Modern.Application.RunHistory;
 using Syravel.Modern.Application.Scripting;
 using Syravel.Modern.Application.Settings;
+using Syravel.Modern.Application.Triggers;
+using Syravel.Modern.Application.Workflows;
 using Syravel.Modern.Domain;
 #if WINDOWS
 using Syravel.Modern.Infrastructure.Windows;
@@ -26,6 +30,7 @@ public sealed class SyravelModernApp
     private readonly string _dataFolder;
     private readonly string _legacyFolder;
     private readonly IInputActionExecutor _input;
+    private readonly Func<IReadOnlyList<ITriggerSource>> _createTriggerSources;
     private readonly TextReader _in;
     private readonly TextWriter _out;
     private readonly JsonAppSettingsStore _settingsStore;
@@ -35,11 +40,18 @@ public sealed class SyravelModernApp
     private readonly ExecutionCoordinator _coordinator;
     private AppSettings _settings = new();
 
-    public SyravelModernApp(string dataFolder, string legacyFolder, IInputActionExecutor input, TextReader @in, TextWriter @out)
+    public SyravelModernApp(
+        string dataFolder,
+        string legacyFolder,
+        IInputActionExecutor input,
+        Func<IReadOnlyList<ITriggerSource>> createTriggerSources,
+        TextReader @in,
+        TextWriter @out)
     {
         _dataFolder = dataFolder;
         _legacyFolder = legacyFolder;
         _input = input ?? throw new ArgumentNullException(nameof(input));
+        _createTriggerSources = createTriggerSources ?? throw new ArgumentNullException(nameof(createTriggerSources));
         _in = @in;
         _out = @out;
         _settingsStore = new JsonAppSettingsStore(Path.Combine(dataFolder, "settings.json"));
@@ -76,6 +88,7 @@ public sealed class SyravelModernApp
                     return completed ? 0 : 1;
             }
 
+            await using var triggers = await StartTriggersAsync(cancellationToken);
             await RunMenuAsync(request, cancellationToken);
             return 0;
         }
@@ -163,35 +176,97 @@ public sealed class SyravelModernApp
             return false;
         }
 
-        var run = _runLogBuilder.Start(script.Name, RunInitiator.User);
-        var player = new MacroScriptPlayer(new RunLoggingInputActionExecutor(_input, _runLogBuilder, run));
-        Func<CancellationToken, Task> play = token => player.PlayAsync(script, _settings.ToPlaybackOptions(script.PlaybackTimingMode), token);
-        RunLogCompletionStatus completion;
+        Func<CancellationToken, Task> play = token => PlayLoggedAsync(script, RunInitiator.User, token);
+        ExecutionRunStatus status;
         try
         {
-            var status = queued
+            status = queued
                 ? await _coordinator.RunQueuedAsync(play, cancellationToken)
                 : await _coordinator.TryRunAsync(play, cancellationToken);
-            if (status == ExecutionRunStatus.Busy)
-            {
-                _out.WriteLine("Another playback is running; try again when it ends.");
-                return false;
-            }
-
-            completion = status == ExecutionRunStatus.Completed ? RunLogCompletionStatus.Completed : RunLogCompletionStatus.Cancelled;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             _out.WriteLine($"Playback of {script.Name} failed: {exception.Message}");
-            completion = RunLogCompletionStatus.Failed;
+            return false;
         }
 
-        _runLogBuilder.Complete(run, completion);
-        await _runLogStore.AppendAsync(run, CancellationToken.None);
+        if (status == ExecutionRunStatus.Busy)
+        {
+            _out.WriteLine("Another playback is running; try again when it ends.");
+            return false;
+        }
+
         _settings = _settings.RememberScriptPath(fullPath);
         await _settingsStore.SaveAsync(_settings, CancellationToken.None);
-        _out.WriteLine($"{script.Name}: {completion}");
-        return completion == RunLogCompletionStatus.Completed;
+        _out.WriteLine($"{script.Name}: {status}");
+        return status == ExecutionRunStatus.Completed;
+    }
+
+    /// <summary>
+    /// Plays a script with the settings' options and appends its run, with one action entry per
+    /// performed input, to the run history; cancellation surfaces as OperationCanceledException.
+    /// </summary>
+    private async Task PlayLoggedAsync(MacroScript script, RunInitiator initiator, CancellationToken cancellationToken)
+    {
+        var run = _runLogBuilder.Start(script.Name, initiator);
+        var status = RunLogCompletionStatus.Failed;
+        try
+        {
+            var player = new MacroScriptPlayer(new RunLoggingInputActionExecutor(_input, _runLogBuilder, run), settings: _settings);
+            await player.PlayAsync(script, cancellationToken);
+            status = RunLogCompletionStatus.Completed;
+        }
+        catch (OperationCanceledException)
+        {
+            status = RunLogCompletionStatus.Cancelled;
+            throw;
+        }
+        finally
+        {
+            _runLogBuilder.Complete(run, status);
+            await _runLogStore.AppendAsync(run, CancellationToken.None);
+        }
+    }
+
+    /// <summary>
+    /// Loads the stored triggers (migrating a legacy Events.xml on first use), binds them to their
+    /// scripts and starts one engine over every trigger source. Returns null when there is nothing
+    /// to run.
+    /// </summary>
+    private async Task<TriggerEngine?> StartTriggersAsync(CancellationToken cancellationToken)
+    {
+        var migration = await new LegacyEventMigrationService(
+                new JsonTriggerDefinitionStore(Path.Combine(_dataFolder, "triggers.json")),
+                new LegacyEventXmlImporter())
+            .LoadOrMigrateAsync(Path.Combine(_legacyFolder, "Events.xml"), cancellationToken);
+        if (migration.Migrated)
+            _out.WriteLine($"Imported {migration.Triggers.Count} triggers from the legacy event list {migration.SourceName}.");
+        if (migration.Triggers.Count == 0)
+            return null;
+
+        IReadOnlyList<TriggerBinding> bindings;
+        try
+        {
+            bindings = await new TriggerBindingService([], new StartupTriggerBindingLoader(_scriptLoader, new WorkflowPackageRepository()))
+                .BindAsync(migration.Triggers, cancellationToken);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ScriptFormatException or InvalidOperationException or ArgumentException)
+        {
+            _out.WriteLine($"Triggers are off: {exception.Message}");
+            return null;
+        }
+
+        ITriggeredScriptPlayer scriptPlayer = new TriggeredRunPlayer(this);
+#if WINDOWS
+        scriptPlayer = new WindowsTimerResolutionTriggeredScriptPlayer(scriptPlayer);
+#endif
+        var engine = new TriggerEngine(
+            _createTriggerSources(),
+            new CoordinatedTriggeredBindingPlayer(_coordinator, new TriggeredScriptBindingPlayer(scriptPlayer)));
+        engine.PlaybackFailed += (_, e) => _out.WriteLine($"Trigger {e.Trigger.Name} failed: {e.Exception.Message}");
+        await engine.StartAsync(bindings, cancellationToken);
+        _out.WriteLine($"{bindings.Count} triggers are running.");
+        return engine;
     }
 
     /// <summary>
@@ -235,6 +310,13 @@ public sealed class SyravelModernApp
         catch (Exception exception) when (exception is TimeoutException or IOException)
         {
         }
+    }
+
+    /// <summary>Plays triggered scripts as logged trigger runs.</summary>
+    private sealed class TriggeredRunPlayer(SyravelModernApp app) : ITriggeredScriptPlayer
+    {
+        public Task PlayAsync(MacroScript script, CancellationToken cancellationToken) =>
+            app.PlayLoggedAsync(script, RunInitiator.Trigger, cancellationToken);
     }
 
     /// <summary>Records one run-log action entry for every performed input.</summary>

@@ -1,9 +1,17 @@
 using System.Windows.Forms;
+using Syravel.Modern.Application.Triggers;
 
 namespace Syravel.Modern.Infrastructure.Windows;
 
-public sealed class WindowsClipboard : IClipboardTextWriter
+public sealed class WindowsClipboard : IClipboardTextWriter, IClipboardTextReader
 {
+    public Task<string> GetTextAsync(CancellationToken cancellationToken)
+    {
+        var text = string.Empty;
+        RunOnStaThread(() => text = Clipboard.ContainsText() ? Clipboard.GetText() : string.Empty);
+        return Task.FromResult(text);
+    }
+
     public void SetText(string text) => RunOnStaThread(() =>
     {
         if (string.IsNullOrEmpty(text))

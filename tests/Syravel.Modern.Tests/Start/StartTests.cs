@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Syravel.Modern.Application.RunHistory;
 using Syravel.Modern.Application.Scripting;
+using Syravel.Modern.Application.Triggers;
+using Syravel.Modern.Infrastructure.Windows;
 using Syravel.Modern.Domain;
 
 namespace Syravel.Modern.Tests.Start;
@@ -23,7 +25,7 @@ public sealed class StartTests : IDisposable
     }
 
     private SyravelModernApp App(RecordingInputActionExecutor input, string typed, StringWriter output) =>
-        new(Data, Legacy, input, new StringReader(typed), output);
+        new(Data, Legacy, input, () => [], new StringReader(typed), output);
 
     [Fact]
     public async Task Play_and_exit_plays_the_script_logs_the_run_and_remembers_the_path()
@@ -68,5 +70,50 @@ public sealed class StartTests : IDisposable
         await App(input, "\n", again).RunAsync([], default);
         Assert.DoesNotContain("Syravel controls", again.ToString());
         Assert.Contains($"1. {second}", again.ToString());
+    }
+
+    [Fact]
+    public async Task Running_program_plays_the_bound_script_once_per_created_file()
+    {
+        var watched = Directory.CreateDirectory(Path.Combine(_root, "inbox")).FullName;
+        var script = WriteScript("onfile.json", new MacroAction(MacroActionType.TypeText, 0, 0, "new file", 0, 1));
+        await new JsonTriggerDefinitionStore(Path.Combine(Data, "triggers.json")).SaveAsync(
+            [new TriggerDefinition("inbox", TriggerType.FileCreated, watched, "onfile", script)], default);
+        var input = new RecordingInputActionExecutor();
+        var typed = new LineQueue();
+        var output = new StringWriter();
+
+        var running = new SyravelModernApp(Data, Legacy, input, () => [new WindowsFileTriggerSource()], typed, output).RunAsync([], default);
+        await WaitUntil(() => output.ToString().Contains("1 triggers are running"));
+        File.WriteAllText(Path.Combine(watched, "a.txt"), "");
+        await WaitUntil(() => input.Performed.Count == 1);
+        File.WriteAllText(Path.Combine(watched, "b.txt"), "");
+        await WaitUntil(() => input.Performed.Count == 2);
+        typed.Add("");
+        Assert.Equal(0, await running);
+
+        Assert.All(input.Performed, performed => Assert.Equal("new file", performed.Action.Text));
+        var runs = await new JsonRunLogStore(Path.Combine(Data, "runs.json")).LoadAsync(default);
+        Assert.Equal(2, runs.Count(run => run.Initiator == RunInitiator.Trigger && run.Status == RunLogCompletionStatus.Completed));
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            Assert.True(waited < 10_000, "Timed out waiting for the program.");
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>Console input whose lines arrive while the program runs.</summary>
+    private sealed class LineQueue : TextReader
+    {
+        private readonly System.Threading.Channels.Channel<string> _lines = System.Threading.Channels.Channel.CreateUnbounded<string>();
+
+        public void Add(string line) => _lines.Writer.TryWrite(line);
+
+        public override async ValueTask<string?> ReadLineAsync(CancellationToken cancellationToken) =>
+            await _lines.Reader.ReadAsync(cancellationToken);
     }
 }
