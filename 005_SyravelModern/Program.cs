@@ -51,6 +51,11 @@ public static class Program
             dataFolder,
             Path.Combine(applicationData, "syravel"),
             input,
+#if WINDOWS
+            new HybridWindowsWorkflowTargetResolver(),
+#else
+            new CoordinateTargetResolver(),
+#endif
             triggerSources,
             Console.In,
             Console.Out);

@@ -2,7 +2,8 @@
  * Runs the modern program once: parses the command line, keeps one primary instance (a lock file
  * in the data folder; a second copy that may not start tells the running one over a named pipe), loads the settings and
  * imports the legacy recent scripts once, shows the legal notice once on an interactive start,
- * then plays the script given on the command line or offers the recent-scripts menu. Every
+ * then plays the script or workflow package given on the command line or offers the
+ * recent-scripts menu. Every
  * playback goes through the shared ExecutionCoordinator and is logged through RunLogBuilder into
  * runs.json; a script played by the user is remembered in the settings. Unless the start is
  * automated, the stored triggers (a legacy Events.xml is migrated on first use) run while the
@@ -30,6 +31,7 @@ public sealed class SyravelModernApp
     private readonly string _dataFolder;
     private readonly string _legacyFolder;
     private readonly IInputActionExecutor _input;
+    private readonly IWorkflowTargetResolver _targetResolver;
     private readonly Func<IReadOnlyList<ITriggerSource>> _createTriggerSources;
     private readonly TextReader _in;
     private readonly TextWriter _out;
@@ -44,6 +46,7 @@ public sealed class SyravelModernApp
         string dataFolder,
         string legacyFolder,
         IInputActionExecutor input,
+        IWorkflowTargetResolver targetResolver,
         Func<IReadOnlyList<ITriggerSource>> createTriggerSources,
         TextReader @in,
         TextWriter @out)
@@ -51,6 +54,7 @@ public sealed class SyravelModernApp
         _dataFolder = dataFolder;
         _legacyFolder = legacyFolder;
         _input = input ?? throw new ArgumentNullException(nameof(input));
+        _targetResolver = targetResolver ?? throw new ArgumentNullException(nameof(targetResolver));
         _createTriggerSources = createTriggerSources ?? throw new ArgumentNullException(nameof(createTriggerSources));
         _in = @in;
         _out = @out;
@@ -83,7 +87,7 @@ public sealed class SyravelModernApp
             await LoadSettingsAsync(automated, cancellationToken);
             if (request.PlayOnStartup && request.ScriptPath is { } scriptPath)
             {
-                var completed = await PlayPathAsync(scriptPath, queued: true, cancellationToken);
+                var completed = await PlayPathAsync(scriptPath, queued: true, attended: !automated, cancellationToken);
                 if (request.CloseAfterPlayback)
                     return completed ? 0 : 1;
             }
@@ -152,7 +156,7 @@ public sealed class SyravelModernApp
                 return;
 
             if (selector.Select(_settings, choice) is { } path)
-                await PlayPathAsync(path, queued: false, cancellationToken);
+                await PlayPathAsync(path, queued: false, attended: true, cancellationToken);
             else
                 _out.WriteLine($"No recent script is numbered {choice.Trim()}.");
         }
@@ -162,13 +166,25 @@ public sealed class SyravelModernApp
     /// Plays one file and logs the run; queued playback waits its turn, menu playback reports Busy.
     /// Returns whether the run completed.
     /// </summary>
-    private async Task<bool> PlayPathAsync(string path, bool queued, CancellationToken cancellationToken)
+    private async Task<bool> PlayPathAsync(string path, bool queued, bool attended, CancellationToken cancellationToken)
     {
         var fullPath = Path.GetFullPath(path);
-        MacroScript script;
+        string title;
+        Func<CancellationToken, Task> play;
         try
         {
-            script = await _scriptLoader.LoadAsync(fullPath, cancellationToken);
+            if (ScriptFileFormatDetector.IsWorkflowPackagePath(fullPath))
+            {
+                var package = await new WorkflowPackageRepository().LoadAsync(fullPath, cancellationToken);
+                title = package.Workflow.Name;
+                play = token => PlayWorkflowLoggedAsync(package, RunInitiator.User, attended, token);
+            }
+            else
+            {
+                var script = await _scriptLoader.LoadAsync(fullPath, cancellationToken);
+                title = script.Name;
+                play = token => PlayLoggedAsync(script, RunInitiator.User, token);
+            }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ScriptFormatException or InvalidOperationException)
         {
@@ -176,7 +192,6 @@ public sealed class SyravelModernApp
             return false;
         }
 
-        Func<CancellationToken, Task> play = token => PlayLoggedAsync(script, RunInitiator.User, token);
         ExecutionRunStatus status;
         try
         {
@@ -186,7 +201,7 @@ public sealed class SyravelModernApp
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            _out.WriteLine($"Playback of {script.Name} failed: {exception.Message}");
+            _out.WriteLine($"Playback of {title} failed: {exception.Message}");
             return false;
         }
 
@@ -198,7 +213,7 @@ public sealed class SyravelModernApp
 
         _settings = _settings.RememberScriptPath(fullPath);
         await _settingsStore.SaveAsync(_settings, CancellationToken.None);
-        _out.WriteLine($"{script.Name}: {status}");
+        _out.WriteLine($"{title}: {status}");
         return status == ExecutionRunStatus.Completed;
     }
 
@@ -206,14 +221,37 @@ public sealed class SyravelModernApp
     /// Plays a script with the settings' options and appends its run, with one action entry per
     /// performed input, to the run history; cancellation surfaces as OperationCanceledException.
     /// </summary>
-    private async Task PlayLoggedAsync(MacroScript script, RunInitiator initiator, CancellationToken cancellationToken)
+    private Task PlayLoggedAsync(MacroScript script, RunInitiator initiator, CancellationToken cancellationToken) =>
+        RunLoggedAsync(script.Name, initiator, (input, token) => new MacroScriptPlayer(input, settings: _settings).PlayAsync(script, token), cancellationToken);
+
+    /// <summary>
+    /// Runs a workflow package through the engine with the settings' speed and compensation; a
+    /// failed run surfaces as WorkflowExecutionException and a cancelled one as
+    /// OperationCanceledException. Agent steps go to the disabled agent executor.
+    /// </summary>
+    private Task PlayWorkflowLoggedAsync(WorkflowPackage package, RunInitiator initiator, bool attended, CancellationToken cancellationToken) =>
+        RunLoggedAsync(package.Workflow.Name, initiator, async (input, token) =>
+        {
+            var engine = new WorkflowExecutionService(new InputWorkflowActionExecutor(input), _targetResolver, new DisabledWorkflowAgentExecutor());
+            var options = new WorkflowExecutionOptions(_settings.PlaybackSpeedMultiplier, _settings.CompensatePlaybackTiming, attended);
+            var result = await engine.ExecuteAsync(package, options, null, token);
+            if (result.Status == WorkflowExecutionStatus.Cancelled)
+                throw new OperationCanceledException(token);
+            if (result.Status == WorkflowExecutionStatus.Failed)
+                throw new WorkflowExecutionException(result.FailureMessage);
+        }, cancellationToken);
+
+    private async Task RunLoggedAsync(
+        string title,
+        RunInitiator initiator,
+        Func<IInputActionExecutor, CancellationToken, Task> play,
+        CancellationToken cancellationToken)
     {
-        var run = _runLogBuilder.Start(script.Name, initiator);
+        var run = _runLogBuilder.Start(title, initiator);
         var status = RunLogCompletionStatus.Failed;
         try
         {
-            var player = new MacroScriptPlayer(new RunLoggingInputActionExecutor(_input, _runLogBuilder, run), settings: _settings);
-            await player.PlayAsync(script, cancellationToken);
+            await play(new RunLoggingInputActionExecutor(_input, _runLogBuilder, run), cancellationToken);
             status = RunLogCompletionStatus.Completed;
         }
         catch (OperationCanceledException)
@@ -262,7 +300,7 @@ public sealed class SyravelModernApp
 #endif
         var engine = new TriggerEngine(
             _createTriggerSources(),
-            new CoordinatedTriggeredBindingPlayer(_coordinator, new TriggeredScriptBindingPlayer(scriptPlayer)));
+            new CoordinatedTriggeredBindingPlayer(_coordinator, new TriggeredRunBindingPlayer(this, scriptPlayer)));
         engine.PlaybackFailed += (_, e) => _out.WriteLine($"Trigger {e.Trigger.Name} failed: {e.Exception.Message}");
         await engine.StartAsync(bindings, cancellationToken);
         _out.WriteLine($"{bindings.Count} triggers are running.");
@@ -310,6 +348,18 @@ public sealed class SyravelModernApp
         catch (Exception exception) when (exception is TimeoutException or IOException)
         {
         }
+    }
+
+    /// <summary>
+    /// Plays a triggered binding: its script through the script player, its workflow package
+    /// through the engine as an unattended logged trigger run.
+    /// </summary>
+    private sealed class TriggeredRunBindingPlayer(SyravelModernApp app, ITriggeredScriptPlayer scriptPlayer) : ITriggeredBindingPlayer
+    {
+        public Task PlayAsync(TriggerBinding binding, CancellationToken cancellationToken) =>
+            binding.TryGetWorkflowPackage(out var package)
+                ? app.PlayWorkflowLoggedAsync(package, RunInitiator.Trigger, attended: false, cancellationToken)
+                : scriptPlayer.PlayAsync(binding.GetScript(), cancellationToken);
     }
 
     /// <summary>Plays triggered scripts as logged trigger runs.</summary>

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Syravel.Modern.Application.RunHistory;
 using Syravel.Modern.Application.Scripting;
 using Syravel.Modern.Application.Triggers;
+using Syravel.Modern.Application.Workflows;
 using Syravel.Modern.Infrastructure.Windows;
 using Syravel.Modern.Domain;
 
@@ -25,7 +26,7 @@ public sealed class StartTests : IDisposable
     }
 
     private SyravelModernApp App(RecordingInputActionExecutor input, string typed, StringWriter output) =>
-        new(Data, Legacy, input, () => [], new StringReader(typed), output);
+        new(Data, Legacy, input, new Syravel.Stubs.Desktop.CoordinateTargetResolver(), () => [], new StringReader(typed), output);
 
     [Fact]
     public async Task Play_and_exit_plays_the_script_logs_the_run_and_remembers_the_path()
@@ -44,6 +45,13 @@ public sealed class StartTests : IDisposable
         Assert.Contains(script, File.ReadAllText(Path.Combine(Data, "settings.json")));
 
         Assert.Equal(1, await App(input, "", output).RunAsync([Path.Combine(_root, "missing.json")], default));
+
+        var package = Path.Combine(_root, "flow.pkg");
+        await new WorkflowPackageRepository().SaveAsync(package, new WorkflowPackage(new MacroScriptWorkflowAdapter().Import(
+            new MacroScript("flow", [new MacroAction(MacroActionType.KeyDown, 0, 0, "A", 0, 1)], 2, null))), default);
+        Assert.Equal(0, await App(input, "", output).RunAsync([package], default));
+        Assert.Equal("A", input.Performed[^1].Action.Text);
+        Assert.Equal("flow", (await new JsonRunLogStore(Path.Combine(Data, "runs.json")).LoadAsync(default))[0].Title);
     }
 
     [Fact]
@@ -83,7 +91,7 @@ public sealed class StartTests : IDisposable
         var typed = new LineQueue();
         var output = new StringWriter();
 
-        var running = new SyravelModernApp(Data, Legacy, input, () => [new WindowsFileTriggerSource()], typed, output).RunAsync([], default);
+        var running = new SyravelModernApp(Data, Legacy, input, new Syravel.Stubs.Desktop.CoordinateTargetResolver(), () => [new WindowsFileTriggerSource()], typed, output).RunAsync([], default);
         await WaitUntil(() => output.ToString().Contains("1 triggers are running"));
         File.WriteAllText(Path.Combine(watched, "a.txt"), "");
         await WaitUntil(() => input.Performed.Count == 1);
