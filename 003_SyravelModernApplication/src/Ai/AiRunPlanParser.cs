@@ -68,7 +68,7 @@ public sealed class AiRunPlanParser
         // still throw from within Parse.
         return new AiRunPlan(title, dto.Actions.Select(ToPlannedAction));
     }
-    private static AiPlannedAction ToPlannedAction(AiPlannedActionDto dto)
+    internal static AiPlannedAction ToPlannedAction(AiPlannedActionDto dto)
     {
         // The converter also accepts numbers, so a value such as 999 can deserialize without
         // matching any defined action type.
@@ -122,7 +122,7 @@ public sealed class AiRunPlanParser
         string? Title,
         IReadOnlyList<AiPlannedActionDto>? Actions);
 
-    private sealed record AiPlannedActionDto(
+    internal sealed record AiPlannedActionDto(
         MacroActionType Type,
         int X,
         int Y,

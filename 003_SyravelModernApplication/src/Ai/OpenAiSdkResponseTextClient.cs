@@ -14,6 +14,17 @@ namespace Syravel.Modern.Application.Ai;
 
 public sealed class OpenAiSdkResponseTextClient : IOpenAiResponseTextClient
 {
+    private readonly Uri? _endpoint;
+
+    /// <summary>
+    /// A null endpoint uses the SDK's default service; any other points the client at that
+    /// service, such as a stand-in on this machine.
+    /// </summary>
+    public OpenAiSdkResponseTextClient(Uri? endpoint = null)
+    {
+        _endpoint = endpoint;
+    }
+
     public async Task<string> CreateAsync(
         OpenAiResponseTextRequest request,
         string apiKey,
@@ -34,7 +45,9 @@ public sealed class OpenAiSdkResponseTextClient : IOpenAiResponseTextClient
         {
             // The client is built on every call from the key that was passed in, so calls made
             // with different keys never share a client.
-            var client = new ResponsesClient(apiKey);
+            var client = _endpoint is null
+                ? new ResponsesClient(apiKey)
+                : new ResponsesClient(new ApiKeyCredential(apiKey), new ResponsesClientOptions { Endpoint = _endpoint });
             var options = new CreateResponseOptions
             {
                 Model = request.Model,

@@ -13,6 +13,17 @@ namespace Syravel.Modern.Application.Ai;
 
 public sealed class OpenAiSdkVisualActionClient : IOpenAiVisualActionClient
 {
+    private readonly Uri? _endpoint;
+
+    /// <summary>
+    /// A null endpoint uses the SDK's default service; any other points the client at that
+    /// service, such as a stand-in on this machine.
+    /// </summary>
+    public OpenAiSdkVisualActionClient(Uri? endpoint = null)
+    {
+        _endpoint = endpoint;
+    }
+
     public async Task<string> CreateAsync(
         OpenAiVisualActionRequest request,
         string apiKey,
@@ -41,7 +52,9 @@ public sealed class OpenAiSdkVisualActionClient : IOpenAiVisualActionClient
         {
             // The client is built on every call from the key that was passed in, so no client is
             // shared between calls.
-            var client = new ResponsesClient(apiKey);
+            var client = _endpoint is null
+                ? new ResponsesClient(apiKey)
+                : new ResponsesClient(new ApiKeyCredential(apiKey), new ResponsesClientOptions { Endpoint = _endpoint });
             var options = new CreateResponseOptions
             {
                 Model = request.Model,
