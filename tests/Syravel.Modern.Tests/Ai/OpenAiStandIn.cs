@@ -9,10 +9,7 @@ public sealed class OpenAiStandIn : IDisposable
 
     public OpenAiStandIn()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "stubs", "openai", "server.py")))
-            root = root.Parent ?? throw new InvalidOperationException("stubs/openai/server.py was not found.");
-        _server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(root.FullName, "stubs", "openai", "server.py"), "0"])
+        _server = Process.Start(new ProcessStartInfo("python3", [RepositoryPaths.Stub("openai", "server.py"), "0"])
         {
             RedirectStandardOutput = true
         })!;
