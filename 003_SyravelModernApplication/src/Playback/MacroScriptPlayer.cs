@@ -45,8 +45,7 @@ public sealed class MacroScriptPlayer : ITriggeredScriptPlayer
         ArgumentNullException.ThrowIfNull(script);
         ArgumentNullException.ThrowIfNull(options);
         var speed = options.SpeedMultiplier > 0 ? (double)options.SpeedMultiplier : 1;
-        var start = _clock.GetElapsedTime();
-        var planned = TimeSpan.Zero;
+        var schedule = new PlaybackSchedule(_clock, options.CompensateTiming);
         try
         {
             for (var pass = 0; options.RepeatCount <= 0 || pass < options.RepeatCount; pass++)
@@ -74,18 +73,7 @@ public sealed class MacroScriptPlayer : ITriggeredScriptPlayer
                     for (var repeat = 0; repeat < action.RepeatCount; repeat++)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        var delay = TimeSpan.FromSeconds(action.DelaySeconds / speed);
-                        var effective = delay;
-                        if (options.CompensateTiming)
-                        {
-                            var lost = _clock.GetElapsedTime() - start - planned;
-                            effective = lost > TimeSpan.Zero ? delay - lost : delay;
-                            if (effective < TimeSpan.Zero)
-                                effective = TimeSpan.Zero;
-                        }
-
-                        planned += delay;
-                        await _executor.ExecuteAsync(action, effective.TotalSeconds, cancellationToken);
+                        await _executor.ExecuteAsync(action, schedule.NextDelaySeconds(action.DelaySeconds / speed), cancellationToken);
                     }
                 }
             }
@@ -102,6 +90,24 @@ public sealed class MacroScriptPlayer : ITriggeredScriptPlayer
         int.TryParse(jump.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out target)
         && target >= 1
         && target <= actionCount;
+}
+
+/// <summary>
+/// The planned schedule of one play: each delay moves it on, and with compensation the time the
+/// clock is already behind it is taken off the next delay, never below zero.
+/// </summary>
+internal sealed class PlaybackSchedule(IPlaybackClock clock, bool compensate)
+{
+    private readonly TimeSpan _start = clock.GetElapsedTime();
+    private TimeSpan _planned;
+
+    public double NextDelaySeconds(double delaySeconds)
+    {
+        var delay = TimeSpan.FromSeconds(delaySeconds);
+        var lost = clock.GetElapsedTime() - _start - _planned;
+        _planned += delay;
+        return compensate && lost > TimeSpan.Zero ? Math.Max(0, (delay - lost).TotalSeconds) : delay.TotalSeconds;
+    }
 }
 
 /// <summary>Waits with Task.Delay.</summary>

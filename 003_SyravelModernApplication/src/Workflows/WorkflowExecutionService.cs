@@ -86,7 +86,7 @@ public sealed class WorkflowExecutionService
         ArgumentNullException.ThrowIfNull(package);
         ArgumentNullException.ThrowIfNull(options);
         var context = new WorkflowExecutionContext(package.Workflow.Variables, options.VariableOverrides);
-        var run = new Run(package, options, context, progress, _clock.GetElapsedTime());
+        var run = new Run(package, options, context, progress, new PlaybackSchedule(_clock, options.CompensateActionExecutionTime));
         try
         {
             await RunFlowAsync(run, package.Workflow.EntryFlowId, 1, cancellationToken);
@@ -228,20 +228,7 @@ public sealed class WorkflowExecutionService
 
         var speed = (double)run.Options.EffectiveSpeedMultiplier;
         for (var repeat = 0; repeat < action.RepeatCount; repeat++)
-        {
-            var delay = TimeSpan.FromSeconds(action.DelaySeconds / speed);
-            var effective = delay;
-            if (run.Options.CompensateActionExecutionTime)
-            {
-                var lost = _clock.GetElapsedTime() - run.StartedAt - run.Planned;
-                effective = lost > TimeSpan.Zero ? delay - lost : delay;
-                if (effective < TimeSpan.Zero)
-                    effective = TimeSpan.Zero;
-            }
-
-            run.Planned += delay;
-            await _actionExecutor.ExecuteAsync(action, target, effective.TotalSeconds, cancellationToken);
-        }
+            await _actionExecutor.ExecuteAsync(action, target, run.Schedule.NextDelaySeconds(action.DelaySeconds / speed), cancellationToken);
     }
 
     private static bool AgentAllowed(Run run, WorkflowStep step) =>
@@ -288,13 +275,12 @@ public sealed class WorkflowExecutionService
         WorkflowExecutionOptions options,
         WorkflowExecutionContext context,
         IProgress<WorkflowExecutionProgress>? progress,
-        TimeSpan startedAt)
+        PlaybackSchedule schedule)
     {
         public WorkflowPackage Package { get; } = package;
         public WorkflowExecutionOptions Options { get; } = options;
         public WorkflowExecutionContext Context { get; } = context;
-        public TimeSpan StartedAt { get; } = startedAt;
-        public TimeSpan Planned { get; set; }
+        public PlaybackSchedule Schedule { get; } = schedule;
         public int ExecutedSteps { get; set; }
 
         public void Report(WorkflowStep step, WorkflowStepExecutionStatus status, int attempt, string detail = "") =>
