@@ -63,16 +63,20 @@ public sealed class PollingTriggerSourceTests
         await using var source = new ClipboardTriggerSource(clipboard, TimeSpan.FromMilliseconds(20));
         await source.StartAsync([order, invoice], (t, _) => { lock (fired) fired.Add(t.Name); return Task.CompletedTask; }, default);
 
-        async Task Copy(string text)
+        async Task Copy(string text, int firedAfter)
         {
             clipboard.Text = text;
-            await Task.Delay(150);
+            for (var waited = 0; waited < 150 || fired.Count < firedAfter; waited += 10)
+            {
+                Assert.True(waited < 5000, "The clipboard change was not seen.");
+                await Task.Delay(10);
+            }
         }
 
         await Task.Delay(100);
-        await Copy("Order 2 and invoice");
-        await Copy("nothing here");
-        await Copy("order 3");
+        await Copy("Order 2 and invoice", 2);
+        await Copy("nothing here", 2);
+        await Copy("order 3", 3);
 
         Assert.Equal(["order", "invoice", "order"], fired);
     }
