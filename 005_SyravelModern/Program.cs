@@ -35,9 +35,12 @@ public static class Program
             new ClipboardTriggerSource(clipboard)
         ];
 #else
-        IInputActionExecutor input = new ConsoleInputActionExecutor(Console.Out);
         var desktop = new DesktopFiles(Directory.CreateDirectory(
             Environment.GetEnvironmentVariable("SYRAVEL_DESKTOP") ?? Path.Combine(dataFolder, "desktop")).FullName);
+        IInputActionExecutor input = new ConsoleInputActionExecutor(
+            Console.Out,
+            new CommandActionRunner(new ProcessCommandRunner(), TimeSpan.FromMinutes(5)),
+            desktop.CreateClipboardWriter());
         Func<IReadOnlyList<ITriggerSource>> triggerSources = () =>
         [
             desktop.CreateHotKeySource(),

@@ -269,22 +269,22 @@ public sealed class SyravelModernApp
     /// <summary>
     /// Loads the stored triggers (migrating a legacy Events.xml on first use), binds them to their
     /// scripts and starts one engine over every trigger source. Returns null when there is nothing
-    /// to run.
+    /// to run, or when the stored triggers cannot be read or bound.
     /// </summary>
     private async Task<TriggerEngine?> StartTriggersAsync(CancellationToken cancellationToken)
     {
-        var migration = await new LegacyEventMigrationService(
-                new JsonTriggerDefinitionStore(Path.Combine(_dataFolder, "triggers.json")),
-                new LegacyEventXmlImporter())
-            .LoadOrMigrateAsync(Path.Combine(_legacyFolder, "Events.xml"), cancellationToken);
-        if (migration.Migrated)
-            _out.WriteLine($"Imported {migration.Triggers.Count} triggers from the legacy event list {migration.SourceName}.");
-        if (migration.Triggers.Count == 0)
-            return null;
-
         IReadOnlyList<TriggerBinding> bindings;
         try
         {
+            var migration = await new LegacyEventMigrationService(
+                    new JsonTriggerDefinitionStore(Path.Combine(_dataFolder, "triggers.json")),
+                    new LegacyEventXmlImporter())
+                .LoadOrMigrateAsync(Path.Combine(_legacyFolder, "Events.xml"), cancellationToken);
+            if (migration.Migrated)
+                _out.WriteLine($"Imported {migration.Triggers.Count} triggers from the legacy event list {migration.SourceName}.");
+            if (migration.Triggers.Count == 0)
+                return null;
+
             bindings = await new TriggerBindingService([], new StartupTriggerBindingLoader(_scriptLoader, new WorkflowPackageRepository()))
                 .BindAsync(migration.Triggers, cancellationToken);
         }

@@ -153,6 +153,7 @@ namespace syravel
         private void comboBox1_SelectionChangeCommitted(object sender, EventArgs e)
         {
             label1.Text = res_man.GetString("label2", Form1.cul);
+            button1.Enabled = false;
             // A differing ForeColor means a blink loop is still running, so a second loop is not
             // started.
             if (label1.ForeColor == Color)

@@ -3,7 +3,8 @@
  * Windows desktop, so they are kept as files in a folder. Each line appended to keyboard.txt is one
  * key combination pressed, and fires the hotkey triggers that name it (ignoring case, spaces and
  * modifier order); the idle time is the time since keyboard.txt was last written (or since start);
- * the text of clipboard.txt is the clipboard.
+ * the text of clipboard.txt is the clipboard, read by the clipboard triggers and written by
+ * SetClipboardText actions.
  */
 using System.Text;
 using Syravel.Modern.Application.Triggers;
@@ -24,7 +25,9 @@ public sealed class DesktopFiles(string folder)
 
     public IIdleTimeProvider CreateIdleTimeProvider() => new FileIdleTimeProvider(this);
 
-    public IClipboardTextReader CreateClipboardReader() => new FileClipboardTextReader(this);
+    public IClipboardTextReader CreateClipboardReader() => new FileClipboardText(this);
+
+    public IClipboardTextWriter CreateClipboardWriter() => new FileClipboardText(this);
 
     internal static string NormalizeCombination(string? combination) => string.Join('+',
         (combination ?? string.Empty).Replace(" ", string.Empty, StringComparison.Ordinal)
@@ -75,9 +78,11 @@ public sealed class DesktopFiles(string folder)
         }
     }
 
-    private sealed class FileClipboardTextReader(DesktopFiles files) : IClipboardTextReader
+    private sealed class FileClipboardText(DesktopFiles files) : IClipboardTextReader, IClipboardTextWriter
     {
         public async Task<string> GetTextAsync(CancellationToken cancellationToken) =>
             File.Exists(files.ClipboardPath) ? await File.ReadAllTextAsync(files.ClipboardPath, cancellationToken) : string.Empty;
+
+        public void SetText(string text) => File.WriteAllText(files.ClipboardPath, text);
     }
 }

@@ -76,6 +76,12 @@ namespace Syravel.Legacy.Tests
                     Assert.Equal(1, messageBoxes);
                     Assert.True(second.Visible);
                     Assert.Equal(recordstart, keycombinations.recordstart);
+
+                    typeof(shortcutmodify).GetMethod("comboBox1_SelectionChangeCommitted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(second, new object[] { second.Controls["comboBox1"], EventArgs.Empty });
+                    Assert.Equal("Press the new key combination", second.Controls["label1"].Text);
+                    Assert.False(((Button)second.Controls["button1"]).Enabled);
+                    ((Button)second.Controls["button1"]).PerformClick();
                     ((Button)second.Controls["button2"]).PerformClick();
                     Assert.Equal(new[] { Keys.LControlKey, Keys.K }, keycombinations.playend);
                 });

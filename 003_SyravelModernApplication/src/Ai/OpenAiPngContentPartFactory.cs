@@ -10,6 +10,6 @@ public static class OpenAiPngContentPartFactory
     public static ResponseContentPart Create(byte[] png)
     {
         ArgumentNullException.ThrowIfNull(png);
-        return ResponseContentPart.CreateInputImagePart(BinaryData.FromBytes(png), "image/png");
+        return ResponseContentPart.CreateInputImagePart(BinaryData.FromBytes(png, "image/png"));
     }
 }

@@ -20,7 +20,7 @@ public sealed partial class RunLogRedactor {
 		redacted = JsonWebTokenRegex().Replace(redacted, "[redacted JWT]");
 		// Connection-string secrets are handled before the general assignment pattern because
 		// their value runs to the next semicolon or line end, so a password with spaces is removed
-		// whole; the later pattern stops at the first space.
+		// whole; the later pattern stops at the first space and leaves a redacted value alone.
 		redacted = ConnectionStringSecretRegex().Replace(redacted, "$1=[redacted]");
 		return SecretAssignmentRegex().Replace(redacted, "$1=[redacted]");
 	}
@@ -28,7 +28,7 @@ public sealed partial class RunLogRedactor {
 	[GeneratedRegex(@"Bearer\s+[^\s\""]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
 	private static partial Regex BearerTokenRegex();
 
-	[GeneratedRegex(@"\b([A-Z0-9_]*(?:API_KEY|TOKEN|SECRET|PASSWORD|KEY))\s*=\s*[^\s\""]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+	[GeneratedRegex(@"\b([A-Z0-9_]*(?:API_KEY|TOKEN|SECRET|PASSWORD|KEY))\s*=\s*(?!\[redacted\])[^\s\""]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
 	private static partial Regex SecretAssignmentRegex();
 
 	[GeneratedRegex(@"\bsk-(?:proj-|svcacct-)?[A-Za-z0-9_-]{8,}\b", RegexOptions.CultureInvariant)]

@@ -1,6 +1,6 @@
 /*
  * Loads a script file whatever its stored form: JSON, a legacy encrypted package (a zip) or
- * legacy plain text. Legacy scripts are named after the file. Workflow packages are refused,
+ * legacy plain text. A blank file goes to the JSON reader, which refuses it as empty. Legacy scripts are named after the file. Workflow packages are refused,
  * because they are played by the workflow engine, not as scripts.
  */
 using Syravel.Modern.Domain;
@@ -26,7 +26,7 @@ public sealed class StartupScriptLoader
 
         using var reader = new StreamReader(new MemoryStream(bytes), detectEncodingFromByteOrderMarks: true);
         var text = await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
-        return text.TrimStart().StartsWith('{')
+        return string.IsNullOrWhiteSpace(text) || text.TrimStart().StartsWith('{')
             ? _serializer.Deserialize(text)
             : _legacyImporter.ImportPlainText(name, text);
     }

@@ -156,11 +156,18 @@ public sealed class WorkflowExecutionService
 
             if (step.AllowAgentRecovery && step.Kind != WorkflowStepKind.Agent && AgentAllowed(run, step))
             {
-                var recovery = await AskAgentAsync(run, step, cancellationToken);
-                if (recovery.Decision is WorkflowAgentDecision.Completed or WorkflowAgentDecision.Continue && !recovery.UserDeclined)
+                try
                 {
-                    run.Report(step, WorkflowStepExecutionStatus.Continued, attempt, recovery.Detail);
-                    return;
+                    var recovery = await AskAgentAsync(run, step, cancellationToken);
+                    if (recovery.Decision is WorkflowAgentDecision.Completed or WorkflowAgentDecision.Continue && !recovery.UserDeclined)
+                    {
+                        run.Report(step, WorkflowStepExecutionStatus.Continued, attempt, recovery.Detail);
+                        return;
+                    }
+                }
+                catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                {
+                    // A recovery that fails is no recovery: the step's OnFailure applies.
                 }
             }
 

@@ -50,7 +50,8 @@ public sealed class AiPlanningTests(OpenAiStandIn standIn) : IClassFixture<OpenA
             new OpenAiWorkflowPlanProvider(new OpenAiSdkResponseTextClient(standIn.Endpoint)));
         var arguments = new AiWorkflowArgumentParser().Parse("customer=ACME\n# note");
 
-        var plan = await service.CreatePlanAsync("type hello into notepad", Workflow, "", arguments, null, default);
+        var plan = await service.CreatePlanAsync("type hello into notepad", Workflow, "", arguments,
+            new Syravel.Modern.Application.Workflows.DesktopAgentObservation([137, 80, 78, 71], 0, 0, 10, 10, 10, 10), default);
 
         var step = Assert.Single(plan.Steps);
         Assert.Equal((WorkflowStepKind.Action, "hello"), (step.Kind, step.Action!.Text));

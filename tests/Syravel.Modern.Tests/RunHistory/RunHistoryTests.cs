@@ -45,6 +45,8 @@ public sealed class RunHistoryTests : IDisposable
         Assert.Equal(
             "key sk-[redacted] jwt [redacted JWT] DB_PASSWORD=[redacted] plain Server=x;Password=[redacted]",
             redactor.Redact("key sk-proj-abcdefgh123 jwt eyJhbGciOiJI.eyJzdWIiOiIx.SflKxwRJSMeK DB_PASSWORD=hunter2 plain Server=x;Password=p a s s"));
+        Assert.Equal("Server=db;Password=[redacted];User=bob", redactor.Redact("Server=db;Password=my secret pw;User=bob"));
+        Assert.Equal("AccountName=a;AccountKey=[redacted];EndpointSuffix=x", redactor.Redact("AccountName=a;AccountKey=abc==;EndpointSuffix=x"));
         Assert.Equal("", redactor.Redact(null));
     }
 

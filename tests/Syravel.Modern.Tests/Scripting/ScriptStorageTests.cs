@@ -107,6 +107,8 @@ public sealed class ScriptStorageTests : IDisposable
         Assert.Equal("b", (await loader.LoadAsync(plain, default)).Name);
         Assert.Equal(2, (await loader.LoadAsync(legacyPackage, default)).Actions.Count);
         await Assert.ThrowsAsync<InvalidOperationException>(() => loader.LoadAsync(workflowPackage, default));
+        File.WriteAllText(plain, " \n");
+        await Assert.ThrowsAsync<ScriptFormatException>(() => loader.LoadAsync(plain, default));
     }
 
     [Fact]

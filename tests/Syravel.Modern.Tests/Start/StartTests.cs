@@ -61,6 +61,7 @@ public sealed class StartTests : IDisposable
         var second = WriteScript("second.json", new MacroAction(MacroActionType.TypeText, 0, 0, "two", 0, 1));
         Directory.CreateDirectory(Legacy);
         File.WriteAllText(Path.Combine(Legacy, "RecentScripts.xml"), $"<ArrayOfString><string>{first}</string><string>{second}</string></ArrayOfString>");
+        File.WriteAllText(Path.Combine(Legacy, "Events.xml"), "<Events><Event>");
         var input = new RecordingInputActionExecutor();
         var output = new StringWriter();
 
@@ -69,6 +70,7 @@ public sealed class StartTests : IDisposable
         Assert.Equal("two", Assert.Single(input.Performed).Action.Text);
         Assert.Contains($"1. {first}", output.ToString());
         Assert.Contains("No recent script is numbered 9", output.ToString());
+        Assert.Contains("Triggers are off: Legacy event XML is invalid.", output.ToString());
         Assert.Contains("Syravel controls", output.ToString());
         using var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "settings.json")));
         Assert.Equal(second, settings.RootElement.GetProperty("recentScriptPaths")[0].GetString());

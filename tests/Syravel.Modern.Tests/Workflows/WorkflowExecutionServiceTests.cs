@@ -8,9 +8,10 @@ namespace Syravel.Modern.Tests.Workflows;
 public sealed class WorkflowExecutionServiceTests
 {
     private static WorkflowStep Action(string id, MacroActionType type, string text = "", WorkflowTarget? target = null,
-        int maxAttempts = 1, double timeout = 300, WorkflowFailureBehavior onFailure = WorkflowFailureBehavior.Stop, string failureFlowId = "") =>
+        int maxAttempts = 1, double timeout = 300, WorkflowFailureBehavior onFailure = WorkflowFailureBehavior.Stop, string failureFlowId = "",
+        bool allowAgentRecovery = false) =>
         new(id, id, WorkflowStepKind.Action, new MacroAction(type, 1, 2, text, 0, 1), target,
-            maxAttempts: maxAttempts, timeoutSeconds: timeout, onFailure: onFailure, failureFlowId: failureFlowId);
+            maxAttempts: maxAttempts, timeoutSeconds: timeout, onFailure: onFailure, failureFlowId: failureFlowId, allowAgentRecovery: allowAgentRecovery);
 
     private static WorkflowPackage Package(IReadOnlyList<WorkflowVariable> variables, params WorkflowFlow[] flows) =>
         new(new WorkflowDefinition("wf", flows[0].Id, flows, variables));
@@ -127,7 +128,8 @@ public sealed class WorkflowExecutionServiceTests
         [
             Action("flaky", MacroActionType.TypeText, "flaky", maxAttempts: 3),
             Action("skip", MacroActionType.TypeText, "broken", onFailure: WorkflowFailureBehavior.Continue),
-            Action("recover", MacroActionType.TypeText, "slow", timeout: 0.1, onFailure: WorkflowFailureBehavior.RunFlow, failureFlowId: "cleanup"),
+            Action("recover", MacroActionType.TypeText, "slow", timeout: 0.1, onFailure: WorkflowFailureBehavior.RunFlow, failureFlowId: "cleanup",
+                allowAgentRecovery: true),
             Action("stop", MacroActionType.TypeText, "broken", maxAttempts: 2),
             Action("never", MacroActionType.TypeText, "never"),
         ]), new WorkflowFlow("cleanup", "Cleanup", [Action("clean", MacroActionType.TypeText, "clean")]));
