@@ -41,8 +41,12 @@ public sealed class PollingTriggerSourceTests
     public async Task Process_source_watches_real_processes_by_file_name()
     {
         var fired = new List<string>();
-        var trigger = new TriggerDefinition("sleep stopped", TriggerType.ProcessStopped, "/bin/sleep", null);
-        using var sleep = System.Diagnostics.Process.Start("sleep", "1");
+        var folder = Directory.CreateTempSubdirectory();
+        var copy = Path.Combine(folder.FullName, "sv" + Guid.NewGuid().ToString("N")[..10]);
+        File.Copy("/bin/sleep", copy);
+        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var trigger = new TriggerDefinition("sleep stopped", TriggerType.ProcessStopped, copy, null);
+        using var sleep = System.Diagnostics.Process.Start(copy, "1");
         await using var source = new ProcessTriggerSource(TimeSpan.FromMilliseconds(50));
         await source.StartAsync([trigger], (t, _) => { lock (fired) fired.Add(t.Name); return Task.CompletedTask; }, default);
 
@@ -50,6 +54,7 @@ public sealed class PollingTriggerSourceTests
         for (var waited = 0; fired.Count == 0 && waited < 5000; waited += 50)
             await Task.Delay(50);
 
+        folder.Delete(true);
         Assert.Equal(["sleep stopped"], fired);
     }
 
