@@ -44,7 +44,6 @@ public sealed class PollingTriggerSourceTests
         var folder = Directory.CreateTempSubdirectory();
         var copy = Path.Combine(folder.FullName, "sv" + Guid.NewGuid().ToString("N")[..10]);
         File.Copy("/bin/sleep", copy);
-        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         var trigger = new TriggerDefinition("sleep stopped", TriggerType.ProcessStopped, copy, null);
         using var sleep = System.Diagnostics.Process.Start(copy, "1");
         await using var source = new ProcessTriggerSource(TimeSpan.FromMilliseconds(50));
