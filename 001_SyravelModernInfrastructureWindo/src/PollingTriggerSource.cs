@@ -71,7 +71,14 @@ public abstract class PollingTriggerSource : ITriggerSource
         {
             foreach (var trigger in await poll(cancellationToken))
             {
-                await onTriggered(trigger, cancellationToken);
+                try
+                {
+                    await onTriggered(trigger, cancellationToken);
+                }
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+                {
+                    System.Diagnostics.Trace.TraceError($"Trigger '{trigger.Name}' callback failed: {ex}");
+                }
             }
 
             await Task.Delay(_pollInterval, cancellationToken);

@@ -208,8 +208,8 @@ public static class SchTasksCsvParser
             "DAILY" => SchedulerFrequency.Daily,
             "WEEKLY" => SchedulerFrequency.Weekly,
             "MONTHLY" => SchedulerFrequency.Monthly,
-            "ATLOGON" or "ONLOGON" or "LOGON" => SchedulerFrequency.AtLogon,
-            "ONSTART" or "STARTUP" or "ATSTARTUP" => SchedulerFrequency.AtStartup,
+            "ATLOGON" or "ATLOGONTIME" or "ONLOGON" or "LOGON" => SchedulerFrequency.AtLogon,
+            "ONSTART" or "STARTUP" or "ATSTARTUP" or "ATSYSTEMSTARTUP" => SchedulerFrequency.AtStartup,
             "IDLE" or "ATIDLE" or "ONIDLE" or "ATIDLETIME" => SchedulerFrequency.AtIdle,
             _ => null
         };
@@ -278,7 +278,7 @@ public static class SchTasksCsvParser
             return null;
         }
 
-        var digits = new string(value.Where(char.IsDigit).ToArray());
+        var digits = new string(value.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
         return int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) && parsed is >= 1 and <= 999
             ? parsed
             : null;

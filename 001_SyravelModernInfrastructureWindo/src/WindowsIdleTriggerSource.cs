@@ -65,7 +65,14 @@ public sealed class WindowsIdleTriggerSource : ITriggerSource
         {
             foreach (var trigger in tracker.PollTransitions())
             {
-                await onTriggered(trigger, cancellationToken);
+                try
+                {
+                    await onTriggered(trigger, cancellationToken);
+                }
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+                {
+                    System.Diagnostics.Trace.TraceError($"Trigger '{trigger.Name}' callback failed: {ex}");
+                }
             }
 
             await Task.Delay(_pollInterval, cancellationToken);

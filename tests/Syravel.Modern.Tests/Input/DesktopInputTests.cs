@@ -80,6 +80,19 @@ public sealed class DesktopInputTests
         Assert.Equal([trigger], tracker.PollTransitions());
     }
 
+    [Fact]
+    public async Task Idle_source_keeps_polling_after_a_callback_throws()
+    {
+        var fired = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var source = new WindowsIdleTriggerSource(TimeSpan.FromMilliseconds(10), new FakeIdle { Time = TimeSpan.FromMinutes(1) });
+        await source.StartAsync([new TriggerDefinition("a", TriggerType.Idle, "30", null), new TriggerDefinition("b", TriggerType.Idle, "30", null)],
+            (trigger, _) => { fired.Enqueue(trigger.Name); return trigger.Name == "a" ? throw new InvalidOperationException("a") : Task.CompletedTask; }, default);
+        for (var waited = 0; fired.Count < 2 && waited < 5_000; waited += 10)
+            await Task.Delay(10);
+        await source.DisposeAsync();
+        Assert.Equal(["a", "b"], fired);
+    }
+
     private sealed class FakeIdle : IIdleTimeProvider
     {
         public TimeSpan Time { get; set; }

@@ -43,9 +43,11 @@ public sealed class SchTasksRulesTests
 
         var fields = new string[30];
         Array.Fill(fields, "N/A");
-        (fields[1], fields[3], fields[8], fields[12], fields[18], fields[22]) = ("\\Syravel Modern\\Idle", "Disabled", "app", "Only Start If Idle for 15 minutes", "At idle time", "N/A");
-        var withoutHeaders = Assert.Single(SchTasksCsvParser.Parse(string.Join(",", fields.Select(field => $"\"{field}\""))));
-        Assert.Equal(("Idle", "Syravel Modern", "Disabled", SchedulerFrequency.AtIdle, 15), (withoutHeaders.Name, withoutHeaders.TaskFolder, withoutHeaders.Status, withoutHeaders.Frequency, withoutHeaders.IdleMinutes));
+        (fields[1], fields[3], fields[8], fields[12], fields[18], fields[22]) = ("\\Syravel Modern\\Idle", "Disabled", "app", "Only Start If Idle for 15 minutes, If Not Idle Retry For 0 minutes", "At idle time", "N/A");
+        var row = string.Join(",", fields.Select(field => $"\"{field}\""));
+        var withoutHeaders = SchTasksCsvParser.Parse(string.Join("\r\n", row, row.Replace("At idle time", "At logon time"), row.Replace("At idle time", "At system start up")));
+        Assert.Equal(("Idle", "Syravel Modern", "Disabled", SchedulerFrequency.AtIdle, 15), (withoutHeaders[0].Name, withoutHeaders[0].TaskFolder, withoutHeaders[0].Status, withoutHeaders[0].Frequency, withoutHeaders[0].IdleMinutes));
+        Assert.Equal([SchedulerFrequency.AtLogon, SchedulerFrequency.AtStartup], withoutHeaders.Skip(1).Select(task => task.Frequency));
     }
 
     [Fact]
