@@ -92,7 +92,15 @@ public sealed class TriggerEngine : IAsyncDisposable
         }
         catch
         {
-            await DisposeAsync();
+            try
+            {
+                await DisposeAsync();
+            }
+            catch (AggregateException)
+            {
+                // A source that also fails to stop does not hide the start failure rethrown below.
+            }
+
             throw;
         }
     }

@@ -130,7 +130,7 @@ public sealed class TriggerListEditor
         {
             "CTRL" or "CONTROL" or "CONTROLKEY" or "L_CONTROLKEY" or "R_CONTROLKEY" or "LCONTROLKEY" or "RCONTROLKEY" => "CONTROL",
             "SHIFT" or "SHIFTKEY" or "LSHIFTKEY" or "RSHIFTKEY" => "SHIFT",
-            "MENU" or "ALT" => "ALT",
+            "MENU" or "ALT" or "LMENU" or "RMENU" => "ALT",
             "LWIN" or "RWIN" or "WINDOWS" or "WIN" => "WINDOWS",
             "ENTER" => "RETURN",
             var normalized => normalized

@@ -113,9 +113,9 @@ public sealed class WorkflowPackageSerializer
             var manifest = ReadJsonEntry<WorkflowPackageManifest>(manifestEntry, MaximumWorkflowBytes);
             // The manifest values must match exactly, including case, while entry lookups ignore
             // case.
-            if (!manifest.Format.Equals(PackageFormat, StringComparison.Ordinal) ||
+            if (!string.Equals(manifest.Format, PackageFormat, StringComparison.Ordinal) ||
                 manifest.SchemaVersion != 3 ||
-                !manifest.WorkflowEntry.Equals(WorkflowEntryName, StringComparison.Ordinal))
+                !string.Equals(manifest.WorkflowEntry, WorkflowEntryName, StringComparison.Ordinal))
                 throw new ScriptFormatException("Workflow package manifest is not supported.");
 
             var workflow = ReadJsonEntry<WorkflowDefinition>(
