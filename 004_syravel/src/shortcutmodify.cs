@@ -60,9 +60,10 @@ namespace syravel
             Stopwatch sw = new Stopwatch();
             sw.Start();
             short halfCycle = (short)Math.Round(CycleTime_ms * 0.5);
-            // Blinking lasts only while the label shows the prompt. The first captured key
-            // replaces the text, which ends the loop and restores the original color.
-            while (ctrl.Text == res_man.GetString("label2", Form1.cul))
+            // Blinking lasts only while the label shows the prompt on an open form. The first
+            // captured key replaces the text, and closing the form sets its DialogResult (or
+            // disposes it), either of which ends the loop and restores the original color.
+            while (ctrl.Text == res_man.GetString("label2", Form1.cul) && ctrl.FindForm()?.DialogResult == DialogResult.None)
             {
                 await Task.Delay(1);
                 // With a 2000 ms cycle, halfCycle is 1000, so e goes 1 → 0 → 1: at 0 ms the color

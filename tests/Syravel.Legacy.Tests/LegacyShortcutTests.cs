@@ -84,6 +84,25 @@ namespace Syravel.Legacy.Tests
                     ((Button)second.Controls["button1"]).PerformClick();
                     ((Button)second.Controls["button2"]).PerformClick();
                     Assert.Equal(new[] { Keys.LControlKey, Keys.K }, keycombinations.playend);
+
+                    var main = new Form1();
+                    main.Show();
+                    shortcutmodify shown = null;
+                    var cancel = new System.Windows.Forms.Timer { Interval = 200 };
+                    cancel.Tick += (sender, e) =>
+                    {
+                        cancel.Stop();
+                        shown = Application.OpenForms.OfType<shortcutmodify>().Single();
+                        ((Button)shown.Controls["button2"]).PerformClick();
+                    };
+                    cancel.Start();
+                    ((Button)main.Controls["button13"]).PerformClick();
+                    for (var pumped = 0; pumped < 20; pumped++)
+                    {
+                        Thread.Sleep(10);
+                        Application.DoEvents();
+                    }
+                    Assert.Equal(Control.DefaultForeColor, shown.Controls["label1"].ForeColor);
                 });
             }
             finally
