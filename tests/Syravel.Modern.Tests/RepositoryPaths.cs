@@ -6,7 +6,7 @@ internal static class RepositoryPaths
     public static string Root { get; } = FindRoot();
 
     /// <summary>The modern program built in the same configuration as these tests.</summary>
-    public static string ModernProgram => Path.Combine(Root, "005_SyravelModern", "bin",
+    public static string ModernProgram => Path.Combine(Root, "src", "Syravel.Modern", "bin",
         new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name, "net10.0", "Syravel.Modern");
 
     public static string Stub(params string[] parts) => Path.Combine([Root, "stubs", .. parts]);
