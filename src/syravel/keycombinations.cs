@@ -9,7 +9,7 @@ namespace syravel
 {
     static class keycombinations
     {
-        public static Gma.System.MouseKeyHook.Combination getstingcombination(string combinations)
+        public static Gma.System.MouseKeyHook.Combination getstringcombination(string combinations)
         {
             return Combination.FromString(combinations);
         }
@@ -34,7 +34,7 @@ namespace syravel
             return assignment;
         }
         public static bool containsstring(string combination) {
-            if(assignment.ContainsKey(getstingcombination(combination))) {
+            if(assignment.ContainsKey(getstringcombination(combination))) {
                 
                 return true;
             }

@@ -19,7 +19,7 @@ namespace syravel
         public static List<Keys> keydownkey = new List<Keys>();
         static Gma.System.MouseKeyHook.IKeyboardMouseEvents m_Events;
         private static ResourceManager res_man;
-        private Color Color;
+        private Color restingcolor;
         private IContainer components;
         private ComboBox comboBox1;
         private Label label1;
@@ -40,7 +40,7 @@ namespace syravel
             comboBoxfeltolt();
             // SoftBlink returns at its first await before changing any color, so this stores the
             // label's resting color.
-            Color = label1.ForeColor;
+            restingcolor = label1.ForeColor;
         }
 
         private void comboBoxfeltolt()
@@ -157,7 +157,7 @@ namespace syravel
             button1.Enabled = false;
             // A differing ForeColor means a blink loop is still running, so a second loop is not
             // started.
-            if (label1.ForeColor == Color)
+            if (label1.ForeColor == restingcolor)
                 SoftBlink(label1, Color.FromArgb(30, 30, 30), Color.Red, 2000, false);
         }
 

@@ -16,9 +16,9 @@ namespace Syravel.Legacy.Tests
         public void Key_combination_table_adds_removes_and_converts_text()
         {
             keycombinations.cleardictionary();
-            var combination = keycombinations.getstingcombination("Control+Shift+K");
+            var combination = keycombinations.getstringcombination("Control+Shift+K");
             keycombinations.addtodictionary(combination, () => { });
-            keycombinations.addtodictionary(keycombinations.getstingcombination("Shift+Control+K"), () => { });
+            keycombinations.addtodictionary(keycombinations.getstringcombination("Shift+Control+K"), () => { });
 
             Assert.Single(keycombinations.dictionaryreturn());
             Assert.True(keycombinations.containsstring("Shift+Control+K"));
