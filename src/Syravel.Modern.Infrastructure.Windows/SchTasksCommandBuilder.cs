@@ -5,7 +5,7 @@ namespace Syravel.Modern.Infrastructure.Windows;
 
 public sealed class SchTasksCommandBuilder
 {
-    private const string TaskFolder = "Syravel Modern";
+    private const string TaskFolder = ScheduledTaskInfo.ModernTaskFolder;
     private readonly string _applicationPath;
 
     public SchTasksCommandBuilder(string applicationPath)
@@ -197,7 +197,7 @@ public sealed class SchTasksCommandBuilder
     public IReadOnlyList<CommandRequest> BuildQueries() =>
     [
         BuildQuery(TaskFolder),
-        BuildQuery("syravel")
+        BuildQuery(ScheduledTaskInfo.LegacyTaskFolder)
     ];
 
     private static CommandRequest BuildQuery(string taskFolder)

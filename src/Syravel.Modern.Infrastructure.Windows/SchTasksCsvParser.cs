@@ -9,8 +9,8 @@ public static class SchTasksCsvParser
 {
     private static readonly string[] SupportedTaskFolders =
     [
-        "Syravel Modern",
-        "syravel"
+        ScheduledTaskInfo.ModernTaskFolder,
+        ScheduledTaskInfo.LegacyTaskFolder
     ];
 
     /// <summary>Parses <c>schtasks /Query /FO CSV /V</c> output.</summary>

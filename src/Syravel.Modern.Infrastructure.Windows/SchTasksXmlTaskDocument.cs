@@ -816,7 +816,7 @@ internal sealed class SchTasksXmlTaskDocument
         runLevel.Value = runWithHighestPrivileges ? "HighestAvailable" : "LeastPrivilege";
     }
 
-    private XElement FindActionPrincipal()
+    private XElement? FindActionPrincipal()
     {
         var task = Root();
         var principals = Child(task, "Principals")
@@ -826,7 +826,7 @@ internal sealed class SchTasksXmlTaskDocument
             ?? Array.Empty<XElement>();
         if (principals.Length == 0)
         {
-            return null!;
+            return null;
         }
 
         var context = Child(task, "Actions")?.Attributes()

@@ -56,7 +56,7 @@ public sealed class WindowsSchedulerService : ISchedulerService
     public async Task CreateOrUpdateAsync(SchedulerTaskDefinition task, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(task);
-        var existingTask = await _commandRunner.RunAsync(_commandBuilder.BuildQueryXml(task.Name, "Syravel Modern"), cancellationToken);
+        var existingTask = await _commandRunner.RunAsync(_commandBuilder.BuildQueryXml(task.Name, ScheduledTaskInfo.ModernTaskFolder), cancellationToken);
         SchTasksXmlTaskDocument taskDocument;
         if (existingTask.ExitCode == 0 && !existingTask.TimedOut)
         {
@@ -74,7 +74,7 @@ public sealed class WindowsSchedulerService : ISchedulerService
             taskDocument = _commandBuilder.BuildTaskXml(task, GetCurrentUserId());
         }
 
-        await RegisterTaskXmlAsync(task.Name, "Syravel Modern", taskDocument, "create or update scheduled task", cancellationToken);
+        await RegisterTaskXmlAsync(task.Name, ScheduledTaskInfo.ModernTaskFolder, taskDocument, "create or update scheduled task", cancellationToken);
     }
 
     public async Task RunAsync(string taskName, CancellationToken cancellationToken)
@@ -99,7 +99,7 @@ public sealed class WindowsSchedulerService : ISchedulerService
 
     public async Task ChangeStartDateAsync(string taskName, DateOnly startDate, CancellationToken cancellationToken)
     {
-        await UpdateTaskXmlAsync(taskName, "Syravel Modern", taskDocument => taskDocument.UpdateStartDate(startDate), "change scheduled task start date", cancellationToken);
+        await UpdateTaskXmlAsync(taskName, ScheduledTaskInfo.ModernTaskFolder, taskDocument => taskDocument.UpdateStartDate(startDate), "change scheduled task start date", cancellationToken);
     }
 
     public async Task ChangeStartDateAsync(ScheduledTaskInfo task, DateOnly startDate, CancellationToken cancellationToken)
@@ -110,7 +110,7 @@ public sealed class WindowsSchedulerService : ISchedulerService
 
     public async Task ChangeEndDateAsync(string taskName, DateOnly endDate, CancellationToken cancellationToken)
     {
-        await UpdateTaskXmlAsync(taskName, "Syravel Modern", taskDocument => taskDocument.UpdateEndDate(endDate), "change scheduled task end date", cancellationToken);
+        await UpdateTaskXmlAsync(taskName, ScheduledTaskInfo.ModernTaskFolder, taskDocument => taskDocument.UpdateEndDate(endDate), "change scheduled task end date", cancellationToken);
     }
 
     public async Task ChangeEndDateAsync(ScheduledTaskInfo task, DateOnly endDate, CancellationToken cancellationToken)
