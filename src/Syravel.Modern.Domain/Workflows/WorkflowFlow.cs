@@ -111,7 +111,7 @@ public sealed record WorkflowStep
     /// <summary>Body steps for repeat, retry, and timeout wrappers.</summary>
     public IReadOnlyList<WorkflowStep> Body { get; init; }
 
-    /// <summary>Referenced flow id for <see cref="WorkflowStepKind.RunSubflow"/>.</summary>
+    /// <summary>Referenced flow id for <see cref="WorkflowStepKind.RunFlow"/>.</summary>
     public string FlowId { get; init; }
 
     /// <summary>Maximum repeat count.</summary>
