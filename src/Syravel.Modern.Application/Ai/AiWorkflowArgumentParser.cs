@@ -23,9 +23,9 @@ public sealed partial class AiWorkflowArgumentParser
         var arguments = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Normalizing CRLF first means only '\n' splits lines. A stray '\r' is removed later by
         // Trim.
-        foreach (var startingLine in text.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
+        foreach (var rawLine in text.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
         {
-            var line = startingLine.Trim();
+            var line = rawLine.Trim();
             if (line.Length == 0 || line.StartsWith('#'))
             {
                 continue;

@@ -5,7 +5,6 @@
  * the caller's timing.
  */
 using System;
-using System.Text.Json;
 
 namespace Syravel.Modern.Application.RunHistory;
 

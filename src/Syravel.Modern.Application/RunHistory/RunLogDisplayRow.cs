@@ -6,7 +6,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Text.Json;
 
 namespace Syravel.Modern.Application.RunHistory;
 

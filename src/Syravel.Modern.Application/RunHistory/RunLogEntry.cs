@@ -3,7 +3,6 @@
  * redacted.
  */
 using System;
-using System.Text.Json;
 
 namespace Syravel.Modern.Application.RunHistory;
 

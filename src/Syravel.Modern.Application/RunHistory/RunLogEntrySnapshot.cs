@@ -3,7 +3,6 @@
  * redaction applied when the entry was recorded.
  */
 using System;
-using System.Text.Json;
 
 namespace Syravel.Modern.Application.RunHistory;
 

@@ -3,7 +3,6 @@
  * replaces the secret but keeps a label, so the log still shows what kind of value was removed.
  */
 using System;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Syravel.Modern.Application.RunHistory;

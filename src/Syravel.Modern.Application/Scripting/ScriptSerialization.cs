@@ -261,11 +261,11 @@ public sealed class LegacyMacroScriptImporter
                 var y = int.Parse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture);
                 // Takes the Length - 5 middle columns and joins them again. For example,
                 // 10;20;a;b;0.5;SendKeys;1 splits into 7 parts and gives the text a;b.
-                var text1 = string.Join(";", parts.Skip(2).Take(parts.Length - 5));
+                var actionText = string.Join(";", parts.Skip(2).Take(parts.Length - 5));
                 var delaySeconds = ParseLegacyDelay(parts[^3]);
                 var type = ParseActionType(parts[^2]);
                 var repeat = int.Parse(parts[^1], NumberStyles.Integer, CultureInfo.InvariantCulture);
-                actions.Add(new MacroAction(type, x, y, text1, delaySeconds, repeat));
+                actions.Add(new MacroAction(type, x, y, actionText, delaySeconds, repeat));
             }
             catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
             {

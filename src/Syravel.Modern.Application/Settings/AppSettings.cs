@@ -4,6 +4,7 @@
  * copy rather than changing the record, so callers must keep the returned instance.
  */
 using Syravel.Modern.Application.Ai;
+using Syravel.Modern.Application.Localization;
 using Syravel.Modern.Application.Playback;
 using Syravel.Modern.Domain;
 
@@ -25,7 +26,7 @@ public sealed record AppSettings(
     bool StartWithWindows = false,
     bool PlayLastScriptOnStartup = false,
     bool AssociateFileExtensions = true,
-    string LanguageCode = "en-US",
+    string LanguageCode = SupportedLanguageCatalog.DefaultLanguageCode,
     string StartRecordingHotKey = "Shift+R",
     string StopRecordingHotKey = "Shift+E",
     string StartPlaybackHotKey = "Shift+Return",
@@ -33,7 +34,7 @@ public sealed record AppSettings(
     string? LastScriptPath = null,
     IReadOnlyList<string>? RecentScriptPaths = null,
     bool AiFeaturesEnabled = false,
-    string AiModel = "gpt-5.6",
+    string AiModel = AiPlanningOptions.DefaultModel,
     bool AiScreenContextEnabled = false,
     int AiAgentMaxTurns = 12,
     bool AiUnattendedAgentEnabled = false,

@@ -13,10 +13,10 @@ public static class ApplicationHotKeySettingsValidator
 
         var controls = new[]
         {
-            ("Start recording", settings.StartRecordingHotKey),
-            ("Stop recording", settings.StopRecordingHotKey),
-            ("Start playback", settings.StartPlaybackHotKey),
-            ("Stop playback", settings.StopPlaybackHotKey)
+            (Label: "Start recording", HotKey: settings.StartRecordingHotKey),
+            (Label: "Stop recording", HotKey: settings.StopRecordingHotKey),
+            (Label: "Start playback", HotKey: settings.StartPlaybackHotKey),
+            (Label: "Stop playback", HotKey: settings.StopPlaybackHotKey)
         };
 
         // Groups follow the array order, so the first label keeps its capital and later labels are
@@ -24,12 +24,12 @@ public static class ApplicationHotKeySettingsValidator
         // recording "Ctrl+R" and Stop playback "r+control" give "Start recording and stop playback
         // both use Ctrl+R."
         return controls
-            .GroupBy(control => Normalize(control.Item2), StringComparer.OrdinalIgnoreCase)
+            .GroupBy(control => Normalize(control.HotKey), StringComparer.OrdinalIgnoreCase)
             .Where(group => !string.IsNullOrWhiteSpace(group.Key) && group.Count() > 1)
             .Select(group => string.Join(
                 " and ",
-                group.Select((control, index) => index == 0 ? control.Item1 : control.Item1.ToLowerInvariant()).ToArray()) +
-                " both use " + group.First().Item2.Trim() + ".")
+                group.Select((control, index) => index == 0 ? control.Label : control.Label.ToLowerInvariant()).ToArray()) +
+                " both use " + group.First().HotKey.Trim() + ".")
             .ToList();
     }
 

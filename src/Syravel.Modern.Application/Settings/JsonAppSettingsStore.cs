@@ -6,6 +6,7 @@
  * it over the target, so a failed or cancelled write leaves the previous file in place.
  */
 using System.Text.Json;
+using Syravel.Modern.Application.Ai;
 using Syravel.Modern.Domain;
 
 namespace Syravel.Modern.Application.Settings;
@@ -114,7 +115,7 @@ public sealed class JsonAppSettingsStore : IAppSettingsStore
             StopRecordingHotKey = DefaultIfBlank(settings.StopRecordingHotKey, fallback.StopRecordingHotKey),
             StartPlaybackHotKey = DefaultIfBlank(settings.StartPlaybackHotKey, fallback.StartPlaybackHotKey),
             StopPlaybackHotKey = DefaultIfBlank(settings.StopPlaybackHotKey, fallback.StopPlaybackHotKey),
-            AiModel = DefaultIfBlank(settings.AiModel, "gpt-5.6"),
+            AiModel = DefaultIfBlank(settings.AiModel, AiPlanningOptions.DefaultModel),
             AiAgentMaxTurns = Math.Clamp(settings.AiAgentMaxTurns, 1, 30),
             NewMacroPlaybackTimingMode = Enum.IsDefined(settings.NewMacroPlaybackTimingMode)
                 ? settings.NewMacroPlaybackTimingMode

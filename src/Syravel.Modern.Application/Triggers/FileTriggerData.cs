@@ -24,17 +24,17 @@ public sealed record FileTriggerData(string Path, bool IncludeSubdirectories)
 
         if (parts.Length >= 2)
         {
-            if (bool.TryParse(parts[^1], out var subdirectoriesOnly))
+            if (bool.TryParse(parts[^1], out var bareIncludeSubdirectories))
             {
-                return new FileTriggerData(string.Join('|', parts[..^1]), subdirectoriesOnly);
+                return new FileTriggerData(string.Join('|', parts[..^1]), bareIncludeSubdirectories);
             }
 
             // This reads the form that ToDataString writes. For "C:\in|subfolders=false", Path is
             // "C:\in".
             if (parts[^1].StartsWith("subfolders=", StringComparison.OrdinalIgnoreCase) &&
-                bool.TryParse(parts[^1]["subfolders=".Length..], out var legacySubdirectories))
+                bool.TryParse(parts[^1]["subfolders=".Length..], out var subfoldersIncludeSubdirectories))
             {
-                return new FileTriggerData(string.Join('|', parts[..^1]), legacySubdirectories);
+                return new FileTriggerData(string.Join('|', parts[..^1]), subfoldersIncludeSubdirectories);
             }
         }
 

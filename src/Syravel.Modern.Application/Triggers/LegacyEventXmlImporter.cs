@@ -32,7 +32,7 @@ public sealed class LegacyEventXmlImporter
                 .Cast<TriggerDefinition>()
                 .ToList();
 
-            return new TriggerProfile("Imported legacy Events.xml", triggers, 1);
+            return new TriggerProfile("Imported legacy Events.xml", triggers, TriggerProfile.CurrentSchemaVersion);
         }
         catch (XmlException exception)
         {

@@ -52,7 +52,7 @@ public sealed class WorkflowPackageSerializer
                 throw new ScriptFormatException($"Workflow package contains more than {MaximumEntryCount} entries.");
             var manifest = SerializeJsonEntry(
                 ManifestEntryName,
-                new WorkflowPackageManifest(PackageFormat, 3, WorkflowEntryName),
+                new WorkflowPackageManifest(PackageFormat, WorkflowDefinition.CurrentSchemaVersion, WorkflowEntryName),
                 MaximumWorkflowBytes);
             var workflow = SerializeJsonEntry(
                 WorkflowEntryName,
@@ -114,7 +114,7 @@ public sealed class WorkflowPackageSerializer
             // The manifest values must match exactly, including case, while entry lookups ignore
             // case.
             if (!string.Equals(manifest.Format, PackageFormat, StringComparison.Ordinal) ||
-                manifest.SchemaVersion != 3 ||
+                manifest.SchemaVersion != WorkflowDefinition.CurrentSchemaVersion ||
                 !string.Equals(manifest.WorkflowEntry, WorkflowEntryName, StringComparison.Ordinal))
                 throw new ScriptFormatException("Workflow package manifest is not supported.");
 
